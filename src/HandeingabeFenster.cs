@@ -178,8 +178,8 @@ namespace TalraRio
             knopfSeiteVor.Text = "Nächste Seite";
             knopfSeiteZurueck.Click += (s, e) => SeiteZeigen(seitenIndex - 1);
             knopfSeiteVor.Click += (s, e) => SeiteZeigen(seitenIndex + 1);
-            Gestaltung.Knopf(knopfSeiteZurueck, "arrow_left", PribeNex.Knopfart.Neben);
-            Gestaltung.Knopf(knopfSeiteVor, "arrow_right", PribeNex.Knopfart.Neben);
+            Gestaltung.Knopf(knopfSeiteZurueck, "arrow_left", M_Tools.Knopfart.Neben);
+            Gestaltung.Knopf(knopfSeiteVor, "arrow_right", M_Tools.Knopfart.Neben);
 
             // Docking is applied from the last added control. The file label goes to the very top,
             // the page bar below it, and the image area fills the rest. Changing the order of
@@ -199,25 +199,25 @@ namespace TalraRio
             AcceptButton = null;
             CancelButton = knopfAbbrechen;
 
-            Gestaltung.Knopf(knopfBild, "image", PribeNex.Knopfart.Neben);
-            Gestaltung.Knopf(knopfOeffnen, "folder_open", PribeNex.Knopfart.Neben);
-            Gestaltung.Knopf(knopfOrdner, "folder", PribeNex.Knopfart.Neben);
-            Gestaltung.Knopf(knopfNaechster, "arrow_right", PribeNex.Knopfart.Haupt);
-            Gestaltung.Knopf(knopfFertig, "save", PribeNex.Knopfart.Neben);
-            Gestaltung.Knopf(knopfAbbrechen, "dismiss", PribeNex.Knopfart.Neben);
+            Gestaltung.Knopf(knopfBild, "image", M_Tools.Knopfart.Neben);
+            Gestaltung.Knopf(knopfOeffnen, "folder_open", M_Tools.Knopfart.Neben);
+            Gestaltung.Knopf(knopfOrdner, "folder", M_Tools.Knopfart.Neben);
+            Gestaltung.Knopf(knopfNaechster, "arrow_right", M_Tools.Knopfart.Haupt);
+            Gestaltung.Knopf(knopfFertig, "save", M_Tools.Knopfart.Neben);
+            Gestaltung.Knopf(knopfAbbrechen, "dismiss", M_Tools.Knopfart.Neben);
 
             Tooltips();
             Tooltiptext.UmbrechenFuer(this, hinweise);
 
             // Die Schriftstufe der Lesehilfe gilt auch hier; die Tabelle zieht bei jeder Änderung mit.
-            PribeNex.LesehilfeFenster.Anmelden(this);
+            M_Tools.LesehilfeFenster.Anmelden(this);
 
             Ansicht.FensterMerken(this, "Handeingabe");
             EventHandler stufe = (s, e) => Gestaltung.Schriften(tabelle);
-            PribeNex.Lesehilfe.Geaendert += stufe;
+            M_Tools.Lesehilfe.Geaendert += stufe;
             // This detaches the handler on close so the setting no longer reaches this window's
             // table.
-            FormClosed += (s, e) => PribeNex.Lesehilfe.Geaendert -= stufe;
+            FormClosed += (s, e) => M_Tools.Lesehilfe.Geaendert -= stufe;
             FormClosing += Schliessen;
             Shown += (s, e) =>
             {
@@ -234,7 +234,7 @@ namespace TalraRio
             auswahlKlient.DropDownStyle = ComboBoxStyle.DropDown;
             auswahlKlient.AutoCompleteMode = AutoCompleteMode.SuggestAppend;
             auswahlKlient.AutoCompleteSource = AutoCompleteSource.ListItems;
-            auswahlKlient.Width = PribeNex.LesehilfeFenster.Mass(this, 230);
+            auswahlKlient.Width = M_Tools.LesehilfeFenster.Mass(this, 230);
             foreach (string name in speicher.Klienten.Values.Select(k => k.Name).OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase))
                 auswahlKlient.Items.Add(name);
             auswahlKlient.TextChanged += (s, e) => MitarbeiterVorschlagen();
@@ -242,7 +242,7 @@ namespace TalraRio
             waehlerMonat.Format = DateTimePickerFormat.Custom;
             waehlerMonat.CustomFormat = "MMMM yyyy";
             waehlerMonat.ShowUpDown = true;
-            waehlerMonat.Width = PribeNex.LesehilfeFenster.Mass(this, 150);
+            waehlerMonat.Width = M_Tools.LesehilfeFenster.Mass(this, 150);
             waehlerMonat.ValueChanged += (s, e) =>
             {
                 // Tage() is evaluated before TageAufbauen clears the rows, so typed days carry
@@ -254,7 +254,7 @@ namespace TalraRio
             auswahlMitarbeiter.DropDownStyle = ComboBoxStyle.DropDown;
             auswahlMitarbeiter.AutoCompleteMode = AutoCompleteMode.SuggestAppend;
             auswahlMitarbeiter.AutoCompleteSource = AutoCompleteSource.ListItems;
-            auswahlMitarbeiter.Width = PribeNex.LesehilfeFenster.Mass(this, 230);
+            auswahlMitarbeiter.Width = M_Tools.LesehilfeFenster.Mass(this, 230);
             auswahlMitarbeiter.TextChanged += (s, e) =>
             {
                 Mitarbeiterakte treffer = AkteZu(auswahlMitarbeiter.Text);
@@ -264,7 +264,7 @@ namespace TalraRio
                     feldNummer.Text = treffer.Personalnummer;
             };
 
-            feldNummer.Width = PribeNex.LesehilfeFenster.Mass(this, 110);
+            feldNummer.Width = M_Tools.LesehilfeFenster.Mass(this, 110);
 
             kopf.Controls.Add(Paar("Klient:", auswahlKlient));
             kopf.Controls.Add(Paar("Monat:", waehlerMonat));
@@ -325,7 +325,7 @@ namespace TalraRio
 
             // "Tag" nimmt die übrige Breite, mindestens aber eine feste Breite nach Schriftstufe.
             tabelle.Columns[SpalteTag].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
-            tabelle.Columns[SpalteTag].MinimumWidth = PribeNex.LesehilfeFenster.Mass(this, 80);
+            tabelle.Columns[SpalteTag].MinimumWidth = M_Tools.LesehilfeFenster.Mass(this, 80);
 
             tabelle.Columns[SpalteStunden].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             foreach (int spalte in new[] { SpalteVon, SpalteBis, SpaltePause, SpalteKuerzel, SpalteVon2, SpalteBis2 })
@@ -342,7 +342,7 @@ namespace TalraRio
         {
             var spalte = new DataGridViewTextBoxColumn
             {
-                HeaderText = titel, Width = PribeNex.LesehilfeFenster.Mass(this, breite), ReadOnly = nurLesen,
+                HeaderText = titel, Width = M_Tools.LesehilfeFenster.Mass(this, breite), ReadOnly = nurLesen,
                 SortMode = DataGridViewColumnSortMode.NotSortable, ToolTipText = hinweis
             };
             if (nurLesen)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
+using M_Tools;
 
 // Bricht Hilfetexte selbst um, nach höchstens 60 Zeichen je Zeile.
 namespace TalraRio

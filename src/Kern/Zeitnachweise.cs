@@ -55,7 +55,7 @@ public static class Zeitnachweise
     public static Lesemuster BestesMuster(string datei, IEnumerable<Lesemuster> alleMuster)
     {
         // Only patterns whose source kind (table or PDF) matches the file are considered.
-        var muster = alleMuster.Where(m => (Rohdaten.IstTabelle(datei) ? Quelle.Tabelle : Quelle.Pdf) == m.Quelle).ToList();
+        var muster = alleMuster.Where(m => (Rohdaten.IstTabelle(datei) ? Musterquelle.Tabelle : Musterquelle.Pdf) == m.Quelle).ToList();
         if (muster.Count == 0) return null;
         var zeilen = Rohdaten.Lies(datei);
         // Patterns that find no days are dropped. On equal counts the earlier pattern in the list

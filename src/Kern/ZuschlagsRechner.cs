@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TalraRio.Textkern;
 
 namespace TalraRio.Kern
 {
@@ -383,6 +382,47 @@ namespace TalraRio.Kern
             if (rahmen == null || abschnitt.Schnitt(rahmen) == null) { yield return abschnitt; yield break; }
             if (abschnitt.Beginn < rahmen.Beginn) yield return new Zeitabschnitt(abschnitt.Beginn, rahmen.Beginn);
             if (abschnitt.Ende > rahmen.Ende) yield return new Zeitabschnitt(rahmen.Ende, abschnitt.Ende);
+        }
+
+        /// <summary>
+        /// Stuft die Überstunden des Tages nach der Mehrarbeit ein: Minuten in Sonntags-, Feiertags- oder
+        /// Nachtarbeit nach § 68 Abs 1 EStG, alle anderen nach Abs 2, je mit 50 % oder erhöht mit 100 %.
+        /// Abs-2-Minuten sind begünstigt, solange der Monat die Grenze noch nicht erreicht hat.
+        /// </summary>
+        private static void Einstufen(Zuschlagstag eintrag, List<Zeitabschnitt> ueber, List<Zeitabschnitt> kvZeiten,
+            Kollektivvertrag kvTag, int mehrarbeitMinuten, int grenzeMinuten, ref int gezaehlt)
+        {
+            // Minutes by Absatz 1 / Absatz 2 / begünstigt, each split into 50 % [0] and 100 % [1].
+            int[] absatz1 = new int[2], absatz2 = new int[2], beguenstigt = new int[2];
+            int vorher = 0;
+            foreach (Zeitabschnitt abschnitt in ueber.OrderBy(a => a.Beginn))
+            {
+                for (DateTime minute = abschnitt.Beginn; minute < abschnitt.Ende; minute = minute.AddMinutes(1), vorher++)
+                {
+                    int satz = Erhoeht(minute, vorher, kvTag) ? 1 : 0;
+                    if (kvZeiten.Any(k => k.Beginn <= minute && minute < k.Ende))
+                    {
+                        absatz1[satz]++;
+                        continue;
+                    }
+                    absatz2[satz]++;
+                    // The counter runs across the month, so earlier days use up the limit first.
+                    if (gezaehlt < grenzeMinuten)
+                    {
+                        beguenstigt[satz]++;
+                        gezaehlt++;
+                    }
+                }
+            }
+            eintrag.UeberstundenAbsatz1 = Math.Min(eintrag.Ueberstunden, Math.Round((absatz1[0] + absatz1[1]) / 60m, 2));
+            // Absatz 2 is the rest, so both together are exactly the day's Überstunden.
+            eintrag.UeberstundenAbsatz2 = eintrag.Ueberstunden - eintrag.UeberstundenAbsatz1;
+            eintrag.Absatz1Mit50 = Math.Round(absatz1[0] / 60m, 2);
+            eintrag.Absatz1Mit100 = Math.Round(absatz1[1] / 60m, 2);
+            eintrag.Absatz2Mit50 = Math.Round(absatz2[0] / 60m, 2);
+            eintrag.Absatz2Mit100 = Math.Round(absatz2[1] / 60m, 2);
+            eintrag.BeguenstigtMit50 = Math.Round(beguenstigt[0] / 60m, 2);
+            eintrag.BeguenstigtMit100 = Math.Round(beguenstigt[1] / 60m, 2);
         }
 
         /// <summary>
