@@ -42,14 +42,30 @@ namespace TalraRio.Kern
         /// <summary>
         /// Spaltenbuchstabe je Feld, etwa Datum zu A.
         /// </summary>
-        [DataMember(Order = 4)]
         public Dictionary<Musterfeld, string> Spalten { get; set; }
 
         /// <summary>
         /// Textmarke je Kopffeld.
         /// </summary>
-        [DataMember(Order = 5)]
         public Dictionary<Musterfeld, string> Kopf { get; set; }
+
+        // Mono's JSON writer fails on dictionaries keyed by an enum, so both maps are stored with
+        // the field names as keys. Numeric keys of older files still parse.
+        [DataMember(Name = "Spalten", Order = 4)]
+        private Dictionary<string, string> SpaltenNachName { get { return NachName(Spalten); } set { Spalten = NachFeld(value); } }
+
+        [DataMember(Name = "Kopf", Order = 5)]
+        private Dictionary<string, string> KopfNachName { get { return NachName(Kopf); } set { Kopf = NachFeld(value); } }
+
+        private static Dictionary<string, string> NachName(Dictionary<Musterfeld, string> werte)
+        {
+            return werte == null ? null : werte.ToDictionary(p => p.Key.ToString(), p => p.Value);
+        }
+
+        private static Dictionary<Musterfeld, string> NachFeld(Dictionary<string, string> werte)
+        {
+            return werte == null ? null : werte.ToDictionary(p => (Musterfeld)Enum.Parse(typeof(Musterfeld), p.Key), p => p.Value);
+        }
 
         /// <summary>
         /// Textmarke, mit der eine neue Abteilung beginnt.

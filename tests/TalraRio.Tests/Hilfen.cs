@@ -22,6 +22,8 @@ namespace TalraRio.Tests
         /// <summary>Ein Hauptfenster hinter der Lizenzprüfung, mit leerem Datenbereich neben dem Programm.</summary>
         public static HauptFenster Hauptfenster(bool leer = true)
         {
+            // As Program.Main sets it before the window.
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-AT");
             if (leer)
                 foreach (string datei in Directory.GetFiles(Path.GetDirectoryName(Aktenspeicher.StandardPfad()), "arbeitszeitmodelle.csv*"))
                     File.Delete(datei);

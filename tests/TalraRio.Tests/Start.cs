@@ -26,5 +26,18 @@ namespace TalraRio.Tests
                 Assert.Contains("Test", fenster.Text);
             }
         }
+    
+        [Fact]
+        public void HilfeWirdAusDemProgrammGeschrieben()
+        {
+            string ziel = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "TalraRio", "hilfe.html");
+            if (System.IO.File.Exists(ziel)) System.IO.File.Delete(ziel);
+            using (var fenster = Hilfen.Hauptfenster())
+            using (Hilfen.Beantworten())
+                Hilfen.Rufe(fenster, "HilfeOeffnen");
+            string html = System.IO.File.ReadAllText(ziel);
+            Assert.Contains("<html lang=\"de\" class=\"hell\">", html);
+            Assert.Contains("Ersatzruhe", html);
+        }
     }
 }

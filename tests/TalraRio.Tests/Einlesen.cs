@@ -1,0 +1,75 @@
+using System.Linq;
+using System.Windows.Forms;
+using TalraRio.Kern;
+using Xunit;
+
+namespace TalraRio.Tests
+{
+    public class Einlesen
+    {
+        const string Handzettel = "TalraRio-Zeitnachweis, von Hand erfasst\nKlient;Muster Bau GmbH\nMitarbeiter;Max Mustermann\nPersonalnummer;10234\nMonat;2026-03\n"
+            + "Tag;Von;Bis;Von2;Bis2;Pause;Kuerzel\n2026-03-02;07:00;15:30;;;0.50;\n2026-03-03;;;;;0.00;U\n2026-03-07;08:00;12:00;;;0.00;\n"
+            + "2026-03-08;18:00;23:00;;;0.00;\n2026-03-09;07:00;15:30;;;0.50;\n";
+
+        /// <summary>Die Antwort auf „Neuer Mitarbeiter“: der erste Kollektivvertrag und das erste Modell.</summary>
+        internal static void NeuerMitarbeiter(Form fenster)
+        {
+            foreach (var auswahl in Hilfen.Alle(fenster).OfType<ComboBox>()) auswahl.SelectedIndex = 0;
+            Hilfen.Klicke(fenster, "Übernehmen");
+        }
+
+        [Fact]
+        public void UnbekannterKlientWirdImFensterGewaehlt()
+        {
+            string datei = Hilfen.Datei("Max.zeitnachweis", Handzettel);
+            string angeboten = null;
+            using (var fenster = Hilfen.Hauptfenster())
+            {
+                using (Hilfen.Beantworten(wahl => { angeboten = wahl.GetType().Name + ":" + Hilfen.Alle(wahl).OfType<ComboBox>().Single().Text; Hilfen.Klicke(wahl, "Übernehmen"); },
+                    NeuerMitarbeiter))
+                    Hilfen.Rufe(fenster, "DateienLesen", new[] { new[] { datei } });
+
+                Assert.Equal("KlientWahlFenster:Muster Bau GmbH", angeboten);
+                var liste = Hilfen.Feld<DataGridView>(fenster, "gitterMitarbeiter");
+                Assert.Contains(liste.Rows.Cast<DataGridViewRow>(), r => r.Cells.Cast<DataGridViewCell>().Any(c => "Max Mustermann".Equals(c.Value)));
+                // 5 h on Sunday 08.03. inside the window before Monday 07:00.
+                Assert.StartsWith("Ersatzruhe gesamt: 5,00 Std.", Hilfen.Feld<Label>(fenster, "schriftSumme").Text);
+                Assert.NotNull(Hilfen.Feld<Aktenspeicher>(fenster, "speicher").KlientZu("Muster Bau GmbH"));
+            }
+        }
+    
+        /// <summary>
+        /// Ein Lesemuster für eine CSV-Ausgabe, als Datei über das Lesemuster-Fenster übernommen, liest danach
+        /// eine CSV-Datei dieses Aufbaus im Hauptfenster.
+        /// </summary>
+        [Fact]
+        public void CsvLiestUeberEinLesemuster()
+        {
+            var muster = new Lesemuster { Name = "Zeitsystem CSV", Quelle = Musterquelle.Tabelle };
+            muster.Spalten[Musterfeld.Datum] = "Datum";
+            muster.Spalten[Musterfeld.Beschreibung] = "Art";
+            muster.Spalten[Musterfeld.Beginn] = "Von";
+            muster.Spalten[Musterfeld.Ende] = "Bis";
+            muster.Spalten[Musterfeld.Pause] = "Pause";
+            muster.Kopf[Musterfeld.Name] = "Name";
+            muster.Kopf[Musterfeld.Klient] = "Firma";
+            string musterdatei = Hilfen.Datei("Zeitsystem CSV" + Lesemuster.Endung, muster.ZuJson());
+            string csv = Hilfen.Datei("maerz.csv", "Firma;Muster Bau GmbH\nName;Max Mustermann\nDatum;Art;Von;Bis;Pause\n"
+                + "02.03.2026;Arbeit;07:00;15:30;0:30\n03.03.2026;Urlaub;;;\n08.03.2026;Arbeit;18:00;23:00;0:00\n09.03.2026;Arbeit;07:00;15:30;0:30\n");
+
+            using (var fenster = Hilfen.Hauptfenster())
+            {
+                using (Hilfen.Beantworten(verwaltung => { Hilfen.Rufe(verwaltung, "Einlesen", musterdatei); Hilfen.Klicke(verwaltung, "Übernehmen"); }))
+                    Hilfen.Rufe(fenster, "LesemusterVerwalten");
+                using (Hilfen.Beantworten(wahl => Hilfen.Klicke(wahl, "Übernehmen"), NeuerMitarbeiter))
+                    Hilfen.Rufe(fenster, "DateienLesen", new[] { new[] { csv } });
+
+                var auswertung = Hilfen.Feld<System.Collections.Generic.List<Auswertung>>(fenster, "auswertungen").Single();
+                Assert.Equal("Max Mustermann", auswertung.Mitarbeiter);
+                Assert.Equal(4, auswertung.Daten.Zeilen.Count);
+                Assert.Equal(5m, auswertung.Ergebnis.Summe);
+            }
+            Assert.True(new Aktenspeicher(Aktenspeicher.StandardPfad(), Hilfen.Schluessel).Lies(null).Count == 1);
+        }
+    }
+}
