@@ -71,5 +71,28 @@ namespace TalraRio.Tests
             }
             Assert.True(new Aktenspeicher(Aktenspeicher.StandardPfad(), Hilfen.Schluessel).Lies(null).Count == 1);
         }
+    
+        /// <summary>Eine Startdatei wird nach dem Anzeigen gelesen, und der Bericht geht in die Zwischenablage.</summary>
+        [Fact]
+        public void BerichtKommtInDieZwischenablage()
+        {
+            string datei = Hilfen.Datei("Max.zeitnachweis", Handzettel);
+            Hilfen.Hauptfenster().Dispose();
+            using (var fenster = new HauptFenster(Hilfen.Lizenz(), new[] { datei }))
+            {
+                using (Hilfen.Beantworten(wahl => Hilfen.Klicke(wahl, "Übernehmen"), NeuerMitarbeiter))
+                {
+                    fenster.Show();
+                    Application.DoEvents();
+                }
+                using (Hilfen.Beantworten(auswahl => Hilfen.Klicke(auswahl, "Kopieren")))
+                    Hilfen.Rufe(fenster, "KnopfKopieren_Click", null, System.EventArgs.Empty);
+                // Mono's DataGridView reports a last selection change while it is disposed.
+                Hilfen.Rufe(fenster, "KnopfLeeren_Click", null, System.EventArgs.Empty);
+            }
+            string text = Clipboard.GetText();
+            Assert.Contains("Max Mustermann", text);
+            Assert.Contains("Ersatzruhe", text);
+        }
     }
 }

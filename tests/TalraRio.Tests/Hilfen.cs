@@ -62,7 +62,7 @@ namespace TalraRio.Tests
             {
                 foreach (Form fenster in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    if (!fenster.Visible || !gesehen.Add(fenster)) continue;
+                    if (!fenster.Visible || !fenster.Modal || !gesehen.Add(fenster)) continue;
                     if (offen.Count > 0) offen.Dequeue()(fenster);
                     else fenster.Close();
                 }
