@@ -2,7 +2,6 @@
 // FensterLage, je in der schlichtesten Form, die die Aufrufer des Programms brauchen. Die Symbole sind einfache
 // Platzhalter: ein Rahmen mit dem Anfangsbuchstaben des Namens.
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
