@@ -69,9 +69,11 @@ namespace TalraRio.Tests
                 Assert.Equal(4, auswertung.Daten.Zeilen.Count);
                 Assert.Equal(5m, auswertung.Ergebnis.Summe);
             }
-            Assert.True(new Aktenspeicher(Aktenspeicher.StandardPfad(), Hilfen.Schluessel).Lies(null).Count == 1);
+            var gespeichert = new Aktenspeicher(Aktenspeicher.StandardPfad(), Hilfen.Schluessel);
+            Assert.Single(gespeichert.Lies(null));
+            Assert.True(gespeichert.Lesemuster.ContainsKey("Zeitsystem CSV"));
         }
-    
+
         /// <summary>Eine Startdatei wird nach dem Anzeigen gelesen, und der Bericht geht in die Zwischenablage.</summary>
         [Fact]
         public void BerichtKommtInDieZwischenablage()
