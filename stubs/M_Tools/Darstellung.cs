@@ -14,6 +14,7 @@ namespace M_Tools
     public static class Knopfstil
     {
         private static readonly Color Hausfarbe = Color.FromArgb(0, 103, 192);
+        private static Color Schrift => Farbschema.Farbe(Color.FromArgb(27, 31, 35));
 
         /// <summary>Gibt dem Knopf sein Symbol und den Stil seiner Art; ein eigenes Bild geht dem Symbol vor.</summary>
         public static void Anwenden(Button knopf, string symbol, Knopfart art, Image eigenesBild)
@@ -22,7 +23,7 @@ namespace M_Tools
             knopf.FlatStyle = FlatStyle.Flat;
             knopf.FlatAppearance.BorderColor = haupt ? Hausfarbe : Farbschema.Farbe(Color.FromArgb(200, 204, 209));
             knopf.BackColor = haupt ? Hausfarbe : Farbschema.Farbe(Color.White);
-            knopf.ForeColor = haupt ? Color.White : Farbschema.Farbe(Color.FromArgb(27, 31, 35));
+            knopf.ForeColor = haupt ? Color.White : Schrift;
             knopf.Image = eigenesBild ?? (Symbole.Gibt(symbol) ? Symbole.Bild(symbol, 16, knopf.ForeColor) : null);
             knopf.ImageAlign = ContentAlignment.MiddleLeft;
             knopf.TextImageRelation = TextImageRelation.ImageBeforeText;
@@ -37,7 +38,7 @@ namespace M_Tools
 
         public static ToolStripMenuItem Menuepunkt(string text, string symbol, string hinweis, EventHandler klick)
         {
-            return new ToolStripMenuItem(text, Symbole.Gibt(symbol) ? Symbole.Bild(symbol, 16, Farbschema.Farbe(Color.FromArgb(27, 31, 35))) : null, klick)
+            return new ToolStripMenuItem(text, Symbole.Gibt(symbol) ? Symbole.Bild(symbol, 16, Schrift) : null, klick)
             {
                 ToolTipText = hinweis
             };
