@@ -1020,7 +1020,8 @@ namespace TalraRio
 
         private void MitarbeiterGewaehlt(object sender, EventArgs e)
         {
-            if (baueGeradeAuf || gitterMitarbeiter.CurrentRow == null)
+            // Monos DataGridView meldet beim Schließen noch Auswahlwechsel; da ist nichts mehr zu zeigen.
+            if (baueGeradeAuf || Disposing || IsDisposed || gitterMitarbeiter.CurrentRow == null)
             {
                 return;
             }
@@ -1185,7 +1186,7 @@ namespace TalraRio
         /// <summary>Das in einer Tabelle gewählte Datum auch in den anderen Tabellen wählen und zeigen.</summary>
         private void Gleichlauf(DataGridView quelle)
         {
-            if (baueGeradeAuf || zieheMit)
+            if (baueGeradeAuf || zieheMit || Disposing || IsDisposed)
             {
                 return;
             }
@@ -1440,12 +1441,25 @@ namespace TalraRio
                 return;
             }
             // The sum column in the employee list and the cross-month data both depend on this
-            // result, so the list is rebuilt and the selection re-applied.
-            gezeigte.Ergebnis = rechner.Rechne(gezeigte.Daten, gezeigte.Akte.ModellAm);
-            DeckungenZusammenstellen();
-            ErgebnisZeigen(gezeigte);
-            MitarbeiterlisteAufbauen();
-            Auswahl(gezeigte);
+            // result, so the list is rebuilt and the selection re-applied. That runs once the grid
+            // has finished the edit, and no grid moves another's cell while they are rebuilt.
+            var auswertung = gezeigte;
+            BeginInvoke((Action)delegate
+            {
+                zieheMit = true;
+                try
+                {
+                    auswertung.Ergebnis = rechner.Rechne(auswertung.Daten, auswertung.Akte.ModellAm);
+                    DeckungenZusammenstellen();
+                    ErgebnisZeigen(auswertung);
+                    MitarbeiterlisteAufbauen();
+                    Auswahl(auswertung);
+                }
+                finally
+                {
+                    zieheMit = false;
+                }
+            });
         }
 
         private static string ZellText(DataGridViewRow reihe, DataGridViewColumn spalte)
@@ -1463,8 +1477,9 @@ namespace TalraRio
             }
             TimeSpan wert;
             // A dot is read as a colon, so "7.30" becomes 07:30; the invariant culture keeps the
-            // colon format independent of the user's settings.
-            if (!TimeSpan.TryParse(text.Replace('.', ':'), CultureInfo.InvariantCulture, out wert))
+            // colon format independent of the user's settings. A bare number such as "16" parses
+            // as days and is no time of day.
+            if (!TimeSpan.TryParse(text.Replace('.', ':'), CultureInfo.InvariantCulture, out wert) || wert < TimeSpan.Zero || wert.Days > 0)
             {
                 throw new FormatException(string.Format("In der Spalte \"{0}\" steht \"{1}\". Trag die Uhrzeit als 07:30 ein.", spalte.HeaderText, text));
             }

@@ -1303,10 +1303,12 @@ public class ModellFenster : Form
     this.kvbereich.ResumeLayout (false);
     this.knopfbereich.ResumeLayout (false);
     this.knopfbereich.PerformLayout ();
-    this.gliederung.ResumeLayout (false);
-    this.gliederung.PerformLayout ();
     ResumeLayout (false);
     PerformLayout ();
+    // Die Gliederung erst in der Breite des Fensters anordnen: Monos TableLayoutPanel kürzt
+    // sonst die Felder fester Breite auf die Zellen seiner Anfangsgröße, und das bleibt.
+    this.gliederung.ResumeLayout (false);
+    this.gliederung.PerformLayout ();
   }
 
   /// <summary>Eine Auswahl, wie Überstunden oder Feiertagsarbeit abgegolten werden,<br />

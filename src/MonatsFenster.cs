@@ -58,6 +58,9 @@ namespace TalraRio
             tisch.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 260F));
             tisch.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             for (int i = 0; i < 7; i++) tisch.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            // Erst im Fenster hat die Tabelle dessen Breite. Monos TableLayoutPanel kürzt ein Feld
+            // fester Breite auf seine Zelle, und in der Anfangsgröße ist die zweite Spalte leer.
+            Controls.Add(tisch);
 
             var erklaerung = new Label
             {
@@ -195,7 +198,6 @@ namespace TalraRio
             tisch.Controls.Add(knopfZeile, 0, 5);
             tisch.SetColumnSpan(knopfZeile, 2);
 
-            Controls.Add(tisch);
             AcceptButton = speichern;
             CancelButton = abbrechen;
 

@@ -634,7 +634,8 @@ namespace TalraRio
 
 		private void Geaendert()
 		{
-			if (fuellt)
+			// Monos DataGridView meldet beim Schließen entfernte Zeilen; das Muster bleibt, wie es gespeichert wurde.
+			if (fuellt || Disposing || IsDisposed)
 			{
 				return;
 			}

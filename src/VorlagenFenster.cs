@@ -172,8 +172,9 @@ namespace TalraRio
             BackColor = Gestaltung.Grund;
             liste.BorderStyle = BorderStyle.None;
             raster.LineColor = Gestaltung.Linie;
-            raster.ViewBorderColor = Gestaltung.Linie;
-            raster.HelpBorderColor = Gestaltung.Linie;
+            // Monos PropertyGrid hat keine Randfarben; wo es sie gibt, bekommen sie die Linienfarbe.
+            foreach (string rand in new[] { "ViewBorderColor", "HelpBorderColor" })
+                typeof(PropertyGrid).GetProperty(rand)?.SetValue(raster, Gestaltung.Linie);
 
             LesehilfeFenster.Anmelden(this);
             Ansicht.FensterMerken(this, "Vorlagen");
@@ -534,7 +535,8 @@ namespace TalraRio
         /// </summary>
         private void TabelleAusGitter()
         {
-            if (tabelleFuellt || tabelleVon == null) return;
+            // Monos DataGridView leert sich beim Schließen; die Tabelle der Vorlage bleibt dabei stehen.
+            if (tabelleFuellt || tabelleVon == null || Disposing || IsDisposed) return;
             // The list is rebuilt from scratch. Rows lacking a valid date, amount or group are
             // left out, so a half-entered row is missing from the table until it is complete.
             tabelleVon.Gehaltstabelle.Zeilen.Clear();

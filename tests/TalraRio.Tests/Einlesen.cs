@@ -7,7 +7,7 @@ namespace TalraRio.Tests
 {
     public class Einlesen
     {
-        const string Handzettel = "TalraRio-Zeitnachweis, von Hand erfasst\nKlient;Muster Bau GmbH\nMitarbeiter;Max Mustermann\nPersonalnummer;10234\nMonat;2026-03\n"
+        internal const string Handzettel = "TalraRio-Zeitnachweis, von Hand erfasst\nKlient;Muster Bau GmbH\nMitarbeiter;Max Mustermann\nPersonalnummer;10234\nMonat;2026-03\n"
             + "Tag;Von;Bis;Von2;Bis2;Pause;Kuerzel\n2026-03-02;07:00;15:30;;;0.50;\n2026-03-03;;;;;0.00;U\n2026-03-07;08:00;12:00;;;0.00;\n"
             + "2026-03-08;18:00;23:00;;;0.00;\n2026-03-09;07:00;15:30;;;0.50;\n";
 
@@ -38,6 +38,62 @@ namespace TalraRio.Tests
             }
         }
     
+        /// <summary>
+        /// Eine Zeit in „Gelesene Zeiten“ von Hand berichtigt: neu gerechnet, und das Gitter bleibt danach bedienbar.
+        /// Eine bloße Zahl ist keine Uhrzeit und wird zurückgewiesen.
+        /// </summary>
+        [Fact]
+        public void BerichtigteZeitRechnetNeu()
+        {
+            string max = Hilfen.Datei("Max.zeitnachweis", Handzettel);
+            string eva = Hilfen.Datei("Eva.zeitnachweis", Handzettel.Replace("Max Mustermann", "Eva Muster").Replace("10234", "10235"));
+            var fehler = new System.Collections.Generic.List<System.Exception>();
+            System.Threading.ThreadExceptionEventHandler melden = (s, e) => fehler.Add(e.Exception);
+            Application.ThreadException += melden;
+            try
+            {
+                using (var fenster = Hilfen.Hauptfenster())
+                {
+                    fenster.Show();
+                    using (Hilfen.Beantworten(NeuerMitarbeiter, NeuerMitarbeiter, NeuerMitarbeiter, NeuerMitarbeiter))
+                        Hilfen.Rufe(fenster, "DateienLesen", new[] { new[] { max, eva } });
+                    var zeiten = Hilfen.Feld<DataGridView>(fenster, "gitterZeiten");
+                    int bis = Hilfen.Feld<DataGridViewColumn>(fenster, "spalteBis").Index;
+                    System.Action<int, string> tippe = (zeile, text) =>
+                    {
+                        zeiten.CurrentCell = zeiten.Rows[zeile].Cells[bis];
+                        zeiten.BeginEdit(true);
+                        zeiten.EditingControl.Text = text;
+                        zeiten.CurrentCell = zeiten.Rows[0].Cells[bis];
+                        for (int i = 0; i < 5; i++) Application.DoEvents();
+                    };
+                    // Sunday 18:00 to 22:00 instead of 23:00.
+                    tippe(3, "22:00");
+                    Assert.StartsWith("Ersatzruhe gesamt: 9,00 Std.", Hilfen.Feld<Label>(fenster, "schriftSumme").Text);
+                    var sonntag = (Zeitzeile)zeiten.Rows[3].Tag;
+                    Assert.Equal(new System.TimeSpan(22, 0, 0), sonntag.Bis);
+
+                    using (Hilfen.Beantworten(meldung => meldung.Close()))
+                    {
+                        tippe(3, "16");
+                        for (int i = 0; i < 10; i++) { System.Threading.Thread.Sleep(60); Application.DoEvents(); }
+                    }
+                    Assert.Equal(new System.TimeSpan(22, 0, 0), sonntag.Bis);
+
+                    zeiten.CurrentCell = zeiten.Rows[2].Cells[bis];
+                    zeiten.BeginEdit(true);
+                    var liste = Hilfen.Feld<DataGridView>(fenster, "gitterMitarbeiter");
+                    liste.CurrentCell = liste.Rows[1].Cells[1];
+                    Application.DoEvents();
+                }
+            }
+            finally
+            {
+                Application.ThreadException -= melden;
+            }
+            Assert.Empty(fehler);
+        }
+
         /// <summary>
         /// Ein Lesemuster für eine CSV-Ausgabe, als Datei über das Lesemuster-Fenster übernommen, liest danach
         /// eine CSV-Datei dieses Aufbaus im Hauptfenster.
@@ -89,8 +145,6 @@ namespace TalraRio.Tests
                 }
                 using (Hilfen.Beantworten(auswahl => Hilfen.Klicke(auswahl, "Kopieren")))
                     Hilfen.Rufe(fenster, "KnopfKopieren_Click", null, System.EventArgs.Empty);
-                // Mono's DataGridView reports a last selection change while it is disposed.
-                Hilfen.Rufe(fenster, "KnopfLeeren_Click", null, System.EventArgs.Empty);
             }
             string text = Clipboard.GetText();
             Assert.Contains("Max Mustermann", text);

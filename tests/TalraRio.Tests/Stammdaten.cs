@@ -1,0 +1,105 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using TalraRio.Kern;
+using Xunit;
+
+namespace TalraRio.Tests
+{
+    /// <summary>Die Fenster für Lesemuster, Kollektivverträge und Modelle, wie das Hauptfenster sie öffnet.</summary>
+    public class Stammdaten
+    {
+        static Aktenspeicher Gespeichert()
+        {
+            var speicher = new Aktenspeicher(Aktenspeicher.StandardPfad(), Hilfen.Schluessel);
+            speicher.Lies(null);
+            return speicher;
+        }
+
+        /// <summary>Ein Muster aus dem Assistenten behält beim Speichern Kopfbeschriftung und Kürzel.</summary>
+        [Fact]
+        public void MusterAusDemAssistentenBehaeltKopfUndKuerzel()
+        {
+            string csv = Hilfen.Datei("maerz.csv", "Name;Max Mustermann\nDatum;Art;Von;Bis;Pause\n02.03.2026;Arbeit;07:00;15:30;0:30\n03.03.2026;Kranksein;;;\n");
+            System.Action<Form> assistent = muster =>
+            {
+                ((MusterFenster)muster).BeispielLaden(csv);
+                Hilfen.Feld<TextBox>(muster, "feldName").Text = "Zeitsystem";
+                Hilfen.Feld<ComboBox>(muster, "auswahlAufbau").SelectedIndex = 0;
+                Hilfen.Feld<Dictionary<Musterfeld, ComboBox>>(muster, "kopfAuswahl")[Musterfeld.Name].Text = "Name";
+                var kuerzel = Hilfen.Feld<DataGridView>(muster, "gitterKuerzel");
+                var zeile = kuerzel.Rows[kuerzel.Rows.Add()];
+                zeile.Cells[0].Value = "Kranksein";
+                zeile.Cells[1].Value = "Krankheit";
+                Hilfen.Klicke(muster, "Speichern");
+            };
+            using (var fenster = Hilfen.Hauptfenster())
+            using (Hilfen.Beantworten(verwaltung =>
+            {
+                // Mono's timer does not tick again while its own handler waits for the nested window.
+                using (Hilfen.Beantworten(assistent))
+                    Hilfen.Klicke(verwaltung, "Neu …");
+                Hilfen.Klicke(verwaltung, "Übernehmen");
+            }))
+                Hilfen.Rufe(fenster, "LesemusterVerwalten");
+
+            var gespeichert = Gespeichert().Lesemuster["Zeitsystem"];
+            Assert.Equal("Name", gespeichert.Kopf[Musterfeld.Name]);
+            Assert.Contains(gespeichert.Kuerzel, k => k.Text == "Kranksein" && k.Art == "Krankheit");
+        }
+
+        /// <summary>Eine kopierte Vorlage mit eingetippter Gehaltstabelle und geänderter Nachtzulage kommt so in den Speicher.</summary>
+        [Fact]
+        public void KopierteVorlageBehaeltTabelleUndNachtzulage()
+        {
+            string name = null;
+            using (var fenster = Hilfen.Hauptfenster())
+            using (Hilfen.Beantworten(vorlagen =>
+            {
+                Hilfen.Klicke(vorlagen, "Neu als Kopie");
+                var kopie = (Kollektivvertrag)Hilfen.Feld<PropertyGrid>(vorlagen, "raster").SelectedObject;
+                name = kopie.Name;
+                kopie.NachtzulageBetrag = 3.25m;
+                var tabelle = Hilfen.Feld<DataGridView>(vorlagen, "gitterTabelle");
+                foreach (string stufe in new[] { "1", "2" })
+                {
+                    var zeile = tabelle.Rows[tabelle.Rows.Add()];
+                    zeile.Cells["ab"].Value = "01.01.2026";
+                    zeile.Cells["gruppe"].Value = "A";
+                    zeile.Cells["stufe"].Value = stufe;
+                    zeile.Cells["betrag"].Value = "2500,00";
+                }
+                Hilfen.Klicke(vorlagen, "Übernehmen");
+            }))
+                Hilfen.Rufe(fenster, "KollektivvertraegeOeffnen");
+
+            var vorlage = Gespeichert().Vorlagen[name];
+            Assert.Equal(3.25m, vorlage.NachtzulageBetrag);
+            Assert.Equal(2, vorlage.Gehaltstabelle.Zeilen.Count);
+        }
+        /// <summary>Das All-In-Gehalt, im eigenen Feld des Modellfensters eingetragen, steht danach in der Akte.</summary>
+        [Fact]
+        public void AllInGehaltAusDemModellfensterKommtInDieAkte()
+        {
+            using (var fenster = Hilfen.Hauptfenster())
+            {
+                using (Hilfen.Beantworten(Einlesen.NeuerMitarbeiter, Einlesen.NeuerMitarbeiter))
+                    Hilfen.Rufe(fenster, "DateienLesen", new[] { new[] { Hilfen.Datei("Max.zeitnachweis", Einlesen.Handzettel) } });
+                var auswertung = Hilfen.Feld<List<Auswertung>>(fenster, "auswertungen").Single();
+                int breite = 0;
+                using (Hilfen.Beantworten(modell =>
+                {
+                    var gehalt = Hilfen.Feld<NumericUpDown>(modell, "feldAllInGehalt");
+                    breite = gehalt.Width;
+                    gehalt.Value = 3200m;
+                    Hilfen.Feld<NumericUpDown>(modell, "feldKvMindestgehalt").Value = 2800m;
+                    Hilfen.Klicke(modell, "Speichern");
+                }))
+                    Hilfen.Rufe(fenster, "ModellBearbeiten", auswertung);
+
+                Assert.True(breite >= 120, "Breite " + breite);
+                Assert.Equal(3200m, auswertung.Akte.Modell.AllInGehalt);
+            }
+        }
+    }
+}
