@@ -149,6 +149,7 @@ namespace TalraRio
             Gestaltung.Knopf(knopfHand, "hand_draw", M_Tools.Knopfart.Neben);
 
             BackColor = Gestaltung.Grund;
+            ForeColor = Gestaltung.Text;
             gliederung.BackColor = Gestaltung.Grund;
             schriftZweck.ForeColor = Gestaltung.TextLeise;
             schriftMonat.ForeColor = Gestaltung.TextLeise;
@@ -341,6 +342,8 @@ namespace TalraRio
             // The password prompt is passed as a callback; whether it is shown is left to the
             // store.
             akten = speicher.Lies(KennwortFenster.Abfragen);
+            // Ob die Daten ein Kennwort haben, weiß der Speicher erst jetzt.
+            LeisteLizenzSetzen();
             // When the store reports that it must convert, the loaded records are written back at
             // once.
             if (speicher.MussUmstellen)
@@ -690,6 +693,7 @@ namespace TalraRio
                         Nichtleistungen = false,
                         Gleitzeit = false,
                         Gegenprobe = false,
+                        Personalverrechnung = false,
                     };
                 }
                 DruckbildSpeichern(pfad);

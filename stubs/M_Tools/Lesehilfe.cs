@@ -70,21 +70,24 @@ namespace M_Tools
         public Func<ToolStripItem[]> Weitere { get; set; }
     }
 
-    /// <summary>Der Zahnradknopf: Schriftgröße, die Punkte des Programms und die Hilfe.</summary>
+    /// <summary>Der Zahnradknopf: Schriftgröße, Farbschema, die Punkte des Programms und die Hilfe.</summary>
     public static class Zahnradmenue
     {
         public static Button Knopf(Zahnradoptionen optionen, Image symbol)
         {
             var knopf = new Button { Text = symbol == null ? "\u2699" : string.Empty, Image = symbol, FlatStyle = FlatStyle.Flat, AccessibleName = "Einstellungen" };
             knopf.FlatAppearance.BorderSize = 0;
-            knopf.Click += (s, e) =>
+            // Das Menü des Knopfs, bei jedem Öffnen neu gefüllt; auch die rechte Maustaste öffnet es.
+            var menue = new ContextMenuStrip { ShowItemToolTips = true };
+            menue.Opening += (s, e) =>
             {
-                var menue = new ContextMenuStrip { ShowItemToolTips = true };
+                menue.Items.Clear();
                 var schrift = new ToolStripMenuItem("Schriftgröße (" + Lesehilfe.Prozent + " %)");
                 schrift.DropDownItems.Add("Größer (Strg +)", null, (o, a) => Lesehilfe.Setze(Lesehilfe.Prozent + Lesehilfe.Stufe));
                 schrift.DropDownItems.Add("Kleiner (Strg -)", null, (o, a) => Lesehilfe.Setze(Lesehilfe.Prozent - Lesehilfe.Stufe));
                 schrift.DropDownItems.Add("Normal (Strg 0)", null, (o, a) => Lesehilfe.Setze(100));
                 menue.Items.Add(schrift);
+                menue.Items.Add(new ToolStripMenuItem("Dunkles Farbschema", null, (o, a) => Farbschema.Aktivieren(!Farbschema.Dunkel)) { Checked = Farbschema.Dunkel });
                 if (optionen.Weitere != null)
                 {
                     menue.Items.Add(new ToolStripSeparator());
@@ -95,9 +98,10 @@ namespace M_Tools
                     menue.Items.Add(new ToolStripSeparator());
                     menue.Items.Add("Hilfe (F1)", null, optionen.Hilfe);
                 }
-                menue.Closed += (o, a) => knopf.BeginInvoke((Action)menue.Dispose);
-                menue.Show(knopf, new Point(0, knopf.Height));
             };
+            knopf.ContextMenuStrip = menue;
+            knopf.Click += (s, e) => menue.Show(knopf, new Point(0, knopf.Height));
+            knopf.Disposed += (s, e) => menue.Dispose();
             return knopf;
         }
     }

@@ -73,6 +73,7 @@ namespace TalraRio.Tests
             using (var fenster = Hilfen.Hauptfenster(false))
             {
                 Assert.Contains("stimmt nicht", fragen[1]);
+                Assert.EndsWith("Daten mit Kennwort", Hilfen.Feld<ToolStripStatusLabel>(fenster, "leisteLizenz").Text);
                 Assert.Equal("M", Hilfen.Feld<System.Collections.Generic.Dictionary<string, Mitarbeiterakte>>(fenster, "akten").Values.Single().Mitarbeiter);
             }
             // Cancel leaves the data locked.

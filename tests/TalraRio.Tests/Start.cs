@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows.Forms;
 using M_Tools;
 using Xunit;
@@ -8,11 +9,67 @@ namespace TalraRio.Tests
 {
     public class Start
     {
+        /// <summary>Der Start des Programms: ohne Lizenz endet er ohne Hauptfenster.</summary>
+        static void Starten()
+        {
+            typeof(HauptFenster).Assembly.EntryPoint.Invoke(null, null);
+        }
+
         [Fact]
         public void OhneLizenzEndetDerStart()
         {
-            var optionen = (Portabeloptionen)typeof(HauptFenster).Assembly.GetType("TalraRio.Program").GetField("Lizenzoptionen").GetValue(null);
-            Assert.Null(PortabelLizenzstart.Pruefe(optionen));
+            Starten();
+            Assert.Empty(Application.OpenForms);
+        }
+
+        /// <summary>
+        /// Farbschema, Stundenformat und Schriftgröße aus dem Zahnrad stehen in ansicht.txt und gelten beim nächsten Start.
+        /// </summary>
+        [Fact]
+        public void AnsichtAusDemZahnradGiltBeimNaechstenStart()
+        {
+            var ansicht = typeof(HauptFenster).Assembly.GetType("TalraRio.Ansicht").GetField("werte", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            string datei = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "ansicht.txt");
+            System.IO.File.Delete(datei);
+            ansicht.SetValue(null, null);
+            Starten();
+            try
+            {
+                using (var fenster = Hilfen.Hauptfenster())
+                {
+                    var menue = Hilfen.Feld<Button>(fenster, "zahnrad").ContextMenuStrip;
+                    menue.Show(fenster, System.Drawing.Point.Empty);
+                    var punkte = menue.Items.OfType<ToolStripMenuItem>().ToList();
+                    punkte.Single(p => p.Text == "Dunkles Farbschema").PerformClick();
+                    punkte.Single(p => p.Text.StartsWith("Stunden als Dezimalzahl")).PerformClick();
+                    punkte.Single(p => p.Text.StartsWith("Schriftgröße")).DropDownItems[0].PerformClick();
+                    menue.Close();
+                }
+                string gemerkt = System.IO.File.ReadAllText(datei);
+                Assert.Contains("Design=dunkel", gemerkt);
+                Assert.Contains("Schriftgroesse=110", gemerkt);
+                Assert.Contains("Stundenformat=Dezimal", gemerkt);
+
+                Zuruecksetzen();
+                System.IO.File.WriteAllText(datei, gemerkt);
+                ansicht.SetValue(null, null);
+                Starten();
+                Assert.True(Farbschema.Dunkel);
+                Assert.Equal(110, Lesehilfe.Prozent);
+                Assert.True(TalraRio.Kern.StundenKonverter.Dezimal);
+            }
+            finally
+            {
+                Zuruecksetzen();
+                System.IO.File.Delete(datei);
+            }
+        }
+
+        static void Zuruecksetzen()
+        {
+            Farbschema.Aktivieren(false);
+            Lesehilfe.Setze(100);
+            TalraRio.Kern.StundenKonverter.Dezimal = false;
         }
 
         [Fact]
