@@ -11,6 +11,8 @@ namespace TalraRio.Tests
             + "Tag;Von;Bis;Von2;Bis2;Pause;Kuerzel\n2026-03-02;07:00;15:30;;;0.50;\n2026-03-03;;;;;0.00;U\n2026-03-07;08:00;12:00;;;0.00;\n"
             + "2026-03-08;18:00;23:00;;;0.00;\n2026-03-09;07:00;15:30;;;0.50;\n";
 
+        static readonly string HandzettelEva = Handzettel.Replace("Max Mustermann", "Eva Muster").Replace("10234", "10235");
+
         /// <summary>Die Antwort auf „Neuer Mitarbeiter“: der erste Kollektivvertrag und das erste Modell.</summary>
         internal static void NeuerMitarbeiter(Form fenster)
         {
@@ -46,7 +48,7 @@ namespace TalraRio.Tests
         public void BerichtigteZeitRechnetNeu()
         {
             string max = Hilfen.Datei("Max.zeitnachweis", Handzettel);
-            string eva = Hilfen.Datei("Eva.zeitnachweis", Handzettel.Replace("Max Mustermann", "Eva Muster").Replace("10234", "10235"));
+            string eva = Hilfen.Datei("Eva.zeitnachweis", HandzettelEva);
             var fehler = new System.Collections.Generic.List<System.Exception>();
             System.Threading.ThreadExceptionEventHandler melden = (s, e) => fehler.Add(e.Exception);
             Application.ThreadException += melden;
@@ -94,6 +96,47 @@ namespace TalraRio.Tests
             Assert.Empty(fehler);
         }
 
+        /// <summary>Ein Text-PDF „Zeitnachweis“ wie im Beispiel: Max Mustermann mit 5,00 Std. Ersatzruhe.</summary>
+        [Fact]
+        public void ZeitnachweisAlsPdf()
+        {
+            string pdf = Hilfen.Pdf("Max.pdf", "Zeitnachweis", "Muster Bau GmbH, Industriestrasse 1, 4020 Linz", "Max Mustermann", "Personalnummer 10234", "Zeitraum 01.03.2026 - 31.03.2026",
+                "Tag WT Beschreibung von bis Std. Pause NetAn Soll Abw. UE GLZ", "2 MO Arbeit 07:00 15:30 8,00 0,50 8,00 7,70 0,00 0,00 0,30",
+                "3 DI Urlaub 0,00 0,00 0,00 7,70 7,70 0,00 0,00", "7 SA Arbeit 08:00 12:00 4,00 0,00 4,00 0,00 0,00 0,00 4,00",
+                "8 SO Arbeit 18:00 23:00 5,00 0,00 5,00 0,00 0,00 0,00 5,00", "9 MO Arbeit 07:00 15:30 8,00 0,50 8,00 7,70 0,00 0,00 0,30");
+            using (var fenster = Hilfen.Hauptfenster())
+            {
+                using (Hilfen.Beantworten(NeuerMitarbeiter, NeuerMitarbeiter))
+                    Hilfen.Rufe(fenster, "DateienLesen", new[] { new[] { pdf } });
+                var auswertung = Hilfen.Feld<System.Collections.Generic.List<Auswertung>>(fenster, "auswertungen").Single();
+                Assert.Equal("Max Mustermann", auswertung.Mitarbeiter);
+                Assert.Equal("10234", auswertung.Daten.Personalnummer);
+                Assert.Equal(5m, auswertung.Ergebnis.Summe);
+            }
+        }
+
+        /// <summary>Ein Text-PDF „Monatsjournal“ mit zwei Mitarbeitern: beide mit ihrer eigenen Ersatzruhe.</summary>
+        [Fact]
+        public void MonatsjournalAlsPdf()
+        {
+            string pdf = Hilfen.Pdf("Journal.pdf", "Monatsjournal", "Zeitraum von 01.03.2026 bis 31.03.2026", "NB = Normalbuchung RZ = Reisezeit ZA = Zeitausgleich URL = Urlaub",
+                "1023 Mustermann, Max Vollzeit", "Mo. 02.03. NB 07:00 - 11:30 7:42 8:00 0:18", "NB 12:00 - 15:30", "Sa. 07.03. NB 08:00 - 12:00 0:00 4:00 4:00",
+                "So. 08.03. NB 18:00 - 23:00 0:00 5:00 5:00", "Mo. 09.03. NB 07:00 - 11:30 7:42 8:00 0:18", "NB 12:00 - 15:30",
+                "Monatssumme: 15:24 25:00 9:36 0:00 9:36 0:00 0:00 0:00 0:00 0:00",
+                "1024 Muster, Eva Vollzeit", "So. 08.03. NB 20:00 - 23:00 0:00 3:00 3:00", "Mo. 09.03. NB 07:00 - 15:00 8:00 8:00 0:00",
+                "Monatssumme: 8:00 11:00 3:00 0:00 3:00 0:00 0:00 0:00 0:00 0:00");
+            using (var fenster = Hilfen.Hauptfenster())
+            {
+                // The journal names no client: it is typed in the choice.
+                using (Hilfen.Beantworten(wahl => { Hilfen.Alle(wahl).OfType<ComboBox>().Single().Text = "Muster Bau GmbH"; Hilfen.Klicke(wahl, "Übernehmen"); }, NeuerMitarbeiter, NeuerMitarbeiter))
+                    Hilfen.Rufe(fenster, "DateienLesen", new[] { new[] { pdf } });
+                var summen = Hilfen.Feld<System.Collections.Generic.List<Auswertung>>(fenster, "auswertungen").ToDictionary(a => a.Mitarbeiter, a => a.Ergebnis.Summe);
+                Assert.Equal(2, summen.Count);
+                Assert.Equal(5m, summen.Single(p => p.Key.Contains("Max")).Value);
+                Assert.Equal(3m, summen.Single(p => p.Key.Contains("Eva")).Value);
+            }
+        }
+
         /// <summary>
         /// Ein Lesemuster für eine CSV-Ausgabe, als Datei über das Lesemuster-Fenster übernommen, liest danach
         /// eine CSV-Datei dieses Aufbaus im Hauptfenster.
@@ -130,25 +173,35 @@ namespace TalraRio.Tests
             Assert.True(gespeichert.Lesemuster.ContainsKey("Zeitsystem CSV"));
         }
 
-        /// <summary>Eine Startdatei wird nach dem Anzeigen gelesen, und der Bericht geht in die Zwischenablage.</summary>
+        /// <summary>
+        /// Startdateien werden nach dem Anzeigen gelesen, der Bericht der Angehakten geht in die Zwischenablage, und
+        /// „Liste leeren“ bringt den leeren Zustand zurück.
+        /// </summary>
         [Fact]
-        public void BerichtKommtInDieZwischenablage()
+        public void BerichtDerAngehaktenKommtInDieZwischenablage()
         {
-            string datei = Hilfen.Datei("Max.zeitnachweis", Handzettel);
+            var dateien = new[] { Hilfen.Datei("Max.zeitnachweis", Handzettel), Hilfen.Datei("Eva.zeitnachweis", HandzettelEva) };
             Hilfen.Hauptfenster().Dispose();
-            using (var fenster = new HauptFenster(Hilfen.Lizenz(), new[] { datei }))
+            using (var fenster = new HauptFenster(Hilfen.Lizenz(), dateien))
             {
-                using (Hilfen.Beantworten(wahl => Hilfen.Klicke(wahl, "Übernehmen"), NeuerMitarbeiter))
+                using (Hilfen.Beantworten(NeuerMitarbeiter, NeuerMitarbeiter, NeuerMitarbeiter, NeuerMitarbeiter))
                 {
                     fenster.Show();
                     Application.DoEvents();
                 }
+                var liste = Hilfen.Feld<DataGridView>(fenster, "gitterMitarbeiter");
+                liste.Rows.Cast<DataGridViewRow>().Single(r => "Eva Muster".Equals(r.Cells[1].Value)).Cells[0].Value = true;
                 using (Hilfen.Beantworten(auswahl => Hilfen.Klicke(auswahl, "Kopieren")))
                     Hilfen.Rufe(fenster, "KnopfKopieren_Click", null, System.EventArgs.Empty);
+                string text = Clipboard.GetText();
+                Assert.Contains("Eva Muster", text);
+                Assert.Contains("Ersatzruhe", text);
+                Assert.DoesNotContain("Max Mustermann", text);
+
+                Hilfen.Klicke(fenster, "Liste leeren");
+                Assert.Equal(0, liste.Rows.Count);
+                Assert.Equal("Ersatzruhe gesamt: 0,00 Std.", Hilfen.Feld<Label>(fenster, "schriftSumme").Text);
             }
-            string text = Clipboard.GetText();
-            Assert.Contains("Max Mustermann", text);
-            Assert.Contains("Ersatzruhe", text);
         }
     }
 }

@@ -71,6 +71,19 @@ namespace TalraRio.Tests
             return uhr;
         }
 
+        /// <summary>Ein Text-PDF mit einer Seite, jede Zeile auf ihrer eigenen Grundlinie.</summary>
+        public static string Pdf(string name, params string[] zeilen)
+        {
+            var builder = new UglyToad.PdfPig.Writer.PdfDocumentBuilder();
+            var seite = builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4);
+            var schrift = builder.AddStandard14Font(UglyToad.PdfPig.Fonts.Standard14Fonts.Standard14Font.Helvetica);
+            for (int i = 0; i < zeilen.Length; i++)
+                seite.AddText(zeilen[i], 9, new UglyToad.PdfPig.Core.PdfPoint(40, 800 - 14 * i), schrift);
+            string pfad = Datei(name, string.Empty);
+            File.WriteAllBytes(pfad, builder.Build());
+            return pfad;
+        }
+
         public static IEnumerable<Control> Alle(Control wurzel)
         {
             foreach (Control kind in wurzel.Controls)
