@@ -137,6 +137,35 @@ namespace TalraRio.Tests
             }
         }
 
+        /// <summary>Von Hand erfasste Tage werden als .zeitnachweis gespeichert und gleich mit ihrer Ersatzruhe gelesen.</summary>
+        [Fact]
+        public void VonHandErfasstUndGelesen()
+        {
+            string ordner = System.IO.Path.GetDirectoryName(Hilfen.Datei("x", string.Empty));
+            typeof(HauptFenster).Assembly.GetType("TalraRio.Ansicht").GetMethod("Schreibe").Invoke(null, new object[] { "Handeingabe.Ordner", ordner });
+            using (var fenster = Hilfen.Hauptfenster())
+            {
+                using (Hilfen.Beantworten(hand =>
+                {
+                    Hilfen.Feld<ComboBox>(hand, "auswahlKlient").Text = "Muster Bau GmbH";
+                    Hilfen.Feld<DateTimePicker>(hand, "waehlerMonat").Value = new System.DateTime(2026, 3, 1);
+                    Hilfen.Feld<ComboBox>(hand, "auswahlMitarbeiter").Text = "Max Mustermann";
+                    var tage = Hilfen.Feld<DataGridView>(hand, "tabelle");
+                    foreach (string[] tag in new[] { "2 0700 1530", "8 1800 2300", "9 0700 1530" }.Select(t => t.Split(' ')))
+                    {
+                        tage.Rows[int.Parse(tag[0]) - 1].Cells[2].Value = tag[1];
+                        tage.Rows[int.Parse(tag[0]) - 1].Cells[3].Value = tag[2];
+                    }
+                    Hilfen.Klicke(hand, "Speichern und schließen");
+                }, NeuerMitarbeiter, NeuerMitarbeiter))
+                    Hilfen.Rufe(fenster, "HandzettelErfassen", new object[] { null });
+
+                var auswertung = Hilfen.Feld<System.Collections.Generic.List<Auswertung>>(fenster, "auswertungen").Single();
+                Assert.Equal(System.IO.Path.Combine(ordner, "Muster Bau GmbH Max Mustermann 2026-03.zeitnachweis"), auswertung.Datei);
+                Assert.Equal(5m, auswertung.Ergebnis.Summe);
+            }
+        }
+
         /// <summary>
         /// Ein Lesemuster für eine CSV-Ausgabe, als Datei über das Lesemuster-Fenster übernommen, liest danach
         /// eine CSV-Datei dieses Aufbaus im Hauptfenster.

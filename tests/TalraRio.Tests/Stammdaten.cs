@@ -16,6 +16,35 @@ namespace TalraRio.Tests
             return speicher;
         }
 
+        /// <summary>Ein neuer Klient mit Ordner und Leseformat wird gespeichert; ein Blatt aus dem Ordner bekommt ihn ohne Rückfrage.</summary>
+        [Fact]
+        public void KlientMitOrdnerWirdOhneRueckfrageZugeordnet()
+        {
+            string datei = Hilfen.Datei("Max.zeitnachweis", Einlesen.Handzettel);
+            string ordner = System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(datei));
+            var gefragt = new List<string>();
+            using (var fenster = Hilfen.Hauptfenster())
+            {
+                using (Hilfen.Beantworten(klienten =>
+                {
+                    Hilfen.Klicke(klienten, "Neuer Klient");
+                    Hilfen.Feld<TextBox>(klienten, "feldName").Text = "Bau Ost GmbH";
+                    Hilfen.Feld<TextBox>(klienten, "feldOrdner").Text = ordner;
+                    Hilfen.Feld<ComboBox>(klienten, "auswahlFormat").SelectedIndex = 2;
+                    Hilfen.Klicke(klienten, "Übernehmen");
+                }))
+                    Hilfen.Rufe(fenster, "KlientenVerwalten");
+                using (Hilfen.Beantworten(frage => { gefragt.Add(frage.GetType().Name); Einlesen.NeuerMitarbeiter(frage); }))
+                    Hilfen.Rufe(fenster, "DateienLesen", new[] { new[] { datei } });
+
+                Assert.Equal(new[] { "NeuerMitarbeiterFenster" }, gefragt);
+                Assert.Equal("Bau Ost GmbH", Hilfen.Feld<List<Auswertung>>(fenster, "auswertungen").Single().Daten.Klient);
+            }
+            var klient = Gespeichert().KlientZu("Bau Ost GmbH");
+            Assert.Equal(ordner, klient.Ordner);
+            Assert.Equal(Leseformat.Monatsjournal, klient.Format);
+        }
+
         /// <summary>Ein Muster aus dem Assistenten behält beim Speichern Kopfbeschriftung und Kürzel.</summary>
         [Fact]
         public void MusterAusDemAssistentenBehaeltKopfUndKuerzel()
