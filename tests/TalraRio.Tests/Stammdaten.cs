@@ -45,6 +45,37 @@ namespace TalraRio.Tests
             Assert.Equal(Leseformat.Monatsjournal, klient.Format);
         }
 
+        /// <summary>Ein Mitarbeiter, unter „Mitarbeiter …“ mit einem Modell angelegt, steht mit diesem Modell im Speicher.</summary>
+        [Fact]
+        public void NeuerMitarbeiterMitModellWirdGespeichert()
+        {
+            string modell = null;
+            using (var fenster = Hilfen.Hauptfenster())
+            {
+                Hilfen.Feld<Aktenspeicher>(fenster, "speicher").KlientenErsetzen(new[] { new Klient { Name = "Muster Bau GmbH" } });
+                using (Hilfen.Beantworten(mitarbeiter =>
+                {
+                    using (Hilfen.Beantworten(neu =>
+                    {
+                        Hilfen.Feld<TextBox>(neu, "feldName").Text = "Eva Muster";
+                        Hilfen.Feld<ComboBox>(neu, "auswahlVertrag").SelectedIndex = 0;
+                        var modelle = Hilfen.Feld<ComboBox>(neu, "auswahlKv");
+                        modelle.SelectedItem = modelle.Items.Cast<object>().First(m => !m.ToString().Contains("All-In"));
+                        modell = modelle.Text;
+                        // What the list reports when the user picks an entry.
+                        Hilfen.Rufe(neu, "KvGewaehlt", modelle, System.EventArgs.Empty);
+                        Hilfen.Klicke(neu, "Speichern");
+                    }))
+                        Hilfen.Klicke(mitarbeiter, "Neu ...");
+                    Hilfen.Klicke(mitarbeiter, "Schließen");
+                }))
+                    Hilfen.Rufe(fenster, "MitarbeiterOeffnen");
+            }
+            var akte = new Aktenspeicher(Aktenspeicher.StandardPfad(), Hilfen.Schluessel).Lies(null).Values.Single();
+            Assert.Equal("Eva Muster", akte.Mitarbeiter);
+            Assert.Equal(modell, akte.Modell.Vorlage.Name);
+        }
+
         /// <summary>Ein Muster aus dem Assistenten behält beim Speichern Kopfbeschriftung und Kürzel.</summary>
         [Fact]
         public void MusterAusDemAssistentenBehaeltKopfUndKuerzel()
