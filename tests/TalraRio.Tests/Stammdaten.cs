@@ -76,6 +76,54 @@ namespace TalraRio.Tests
             Assert.Equal(modell, akte.Modell.Vorlage.Name);
         }
 
+        /// <summary>Ein geänderter Wochentag im Modell rechnet den eingelesenen Mitarbeiter neu.</summary>
+        [Fact]
+        public void GeaendertesModellRechnetNeu()
+        {
+            using (var fenster = Hilfen.Hauptfenster())
+            {
+                using (Hilfen.Beantworten(Einlesen.NeuerMitarbeiter, Einlesen.NeuerMitarbeiter))
+                    Hilfen.Rufe(fenster, "DateienLesen", new[] { new[] { Hilfen.Datei("Max.zeitnachweis", Einlesen.Handzettel) } });
+                using (Hilfen.Beantworten(modelle =>
+                {
+                    ((Modellvorlage)Hilfen.Feld<PropertyGrid>(modelle, "raster").SelectedObject).Montag = System.TimeSpan.FromHours(6);
+                    // What the grid reports after an edit.
+                    Hilfen.Rufe(modelle, "Geaendert");
+                    Hilfen.Klicke(modelle, "Übernehmen");
+                    Hilfen.Klicke(modelle, "Schließen");
+                }))
+                    Hilfen.Rufe(fenster, "ModelleOeffnen");
+
+                var montag = Hilfen.Feld<DataGridView>(fenster, "gitterZuschlag").Rows[0];
+                Assert.Equal("02.03.2026", montag.Cells[0].Value);
+                Assert.Equal("6,00", montag.Cells[3].Value);
+            }
+        }
+
+        /// <summary>Eine Auszahlung auf Wunsch aus „Monatsangaben …“ wird gespeichert und steht im Bericht.</summary>
+        [Fact]
+        public void AuszahlungAufWunschStehtImBericht()
+        {
+            int breite = 0;
+            using (var fenster = Hilfen.Hauptfenster())
+            {
+                using (Hilfen.Beantworten(Einlesen.NeuerMitarbeiter, Einlesen.NeuerMitarbeiter))
+                    Hilfen.Rufe(fenster, "DateienLesen", new[] { new[] { Hilfen.Datei("Max.zeitnachweis", Einlesen.Handzettel) } });
+                using (Hilfen.Beantworten(monat =>
+                {
+                    breite = Hilfen.Feld<DateTimePicker>(monat, "feldGleitzeitAm").Width;
+                    Hilfen.Feld<NumericUpDown>(monat, "feldAusbezahlt").Value = 2m;
+                    Hilfen.Klicke(monat, "Speichern");
+                }))
+                    Hilfen.Rufe(fenster, "KnopfMonat_Click", null, System.EventArgs.Empty);
+                using (Hilfen.Beantworten(auswahl => Hilfen.Klicke(auswahl, "Kopieren")))
+                    Hilfen.Rufe(fenster, "KnopfKopieren_Click", null, System.EventArgs.Empty);
+            }
+            Assert.True(breite >= 180, "Breite " + breite);
+            Assert.Contains("Auf Wunsch des Mitarbeiters werden 2,00 Std. aus dem Zeitguthaben ausbezahlt", Clipboard.GetText());
+            Assert.Equal(2m, new Aktenspeicher(Aktenspeicher.StandardPfad(), Hilfen.Schluessel).Lies(null).Values.Single().AusbezahltIm(new System.DateTime(2026, 3, 1)));
+        }
+
         /// <summary>Ein Muster aus dem Assistenten behält beim Speichern Kopfbeschriftung und Kürzel.</summary>
         [Fact]
         public void MusterAusDemAssistentenBehaeltKopfUndKuerzel()
