@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TalraRio.Tests
 {
-    /// <summary>Die Fenster für Lesemuster, Kollektivverträge und Modelle, wie das Hauptfenster sie öffnet.</summary>
+    /// <summary>Die Fenster für Klienten, Mitarbeiter, Modelle, Monatsangaben, Lesemuster und Kollektivverträge, wie das Hauptfenster sie öffnet.</summary>
     public class Stammdaten
     {
         static Aktenspeicher Gespeichert()
