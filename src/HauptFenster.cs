@@ -2654,12 +2654,13 @@ namespace TalraRio
             public int Eingelesen(Mitarbeiterakte akte) { return fenster.auswertungen.Count(a => a.Akte == akte); }
         }
 
+        /// <summary>Die Zeilenfarben im Farbschema, das beim Bau des Fensters gilt.</summary>
         private class Farben
         {
-            public Color Vorlaeufig { get { return Color.FromArgb(255, 248, 225); } }
-            public Color Ruhetag { get { return Color.FromArgb(240, 244, 250); } }
-            public Color Warnung { get { return Color.FromArgb(255, 235, 235); } }
-            public Color Summe { get { return Color.FromArgb(238, 242, 236); } }
+            public Color Vorlaeufig { get; } = M_Tools.Farbschema.Farbe(Color.FromArgb(255, 248, 225));
+            public Color Ruhetag { get; } = M_Tools.Farbschema.Farbe(Color.FromArgb(240, 244, 250));
+            public Color Warnung { get; } = M_Tools.Farbschema.Farbe(Color.FromArgb(255, 235, 235));
+            public Color Summe { get; } = M_Tools.Farbschema.Farbe(Color.FromArgb(238, 242, 236));
         }
     }
 }

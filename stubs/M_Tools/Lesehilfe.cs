@@ -87,7 +87,11 @@ namespace M_Tools
                 schrift.DropDownItems.Add("Kleiner (Strg -)", null, (o, a) => Lesehilfe.Setze(Lesehilfe.Prozent - Lesehilfe.Stufe));
                 schrift.DropDownItems.Add("Normal (Strg 0)", null, (o, a) => Lesehilfe.Setze(100));
                 menue.Items.Add(schrift);
-                menue.Items.Add(new ToolStripMenuItem("Dunkles Farbschema", null, (o, a) => Farbschema.Aktivieren(!Farbschema.Dunkel)) { Checked = Farbschema.Dunkel });
+                menue.Items.Add(new ToolStripMenuItem("Dunkles Farbschema", null, (o, a) => Farbschema.Aktivieren(!Farbschema.Dunkel))
+                {
+                    Checked = Farbschema.Dunkel,
+                    ToolTipText = "Gilt für danach geöffnete Fenster und ab dem nächsten Start."
+                });
                 if (optionen.Weitere != null)
                 {
                     menue.Items.Add(new ToolStripSeparator());
@@ -100,7 +104,13 @@ namespace M_Tools
                 }
             };
             knopf.ContextMenuStrip = menue;
-            knopf.Click += (s, e) => menue.Show(knopf, new Point(0, knopf.Height));
+            // Unter dem Knopf, an seiner rechten Kante ausgerichtet, damit das Menü am rechten Fensterrand auf dem Bildschirm bleibt.
+            // Mono richtet es nach der Breite vor dem Füllen aus; darum wird es danach an die Kante gerückt.
+            knopf.Click += (s, e) =>
+            {
+                menue.Show(knopf, new Point(knopf.Width, knopf.Height), ToolStripDropDownDirection.BelowLeft);
+                menue.Left = knopf.PointToScreen(new Point(knopf.Width, 0)).X - menue.Width;
+            };
             knopf.Disposed += (s, e) => menue.Dispose();
             return knopf;
         }

@@ -57,6 +57,16 @@ namespace TalraRio.Tests
                 Assert.True(Farbschema.Dunkel);
                 Assert.Equal(110, Lesehilfe.Prozent);
                 Assert.True(TalraRio.Kern.StundenKonverter.Dezimal);
+
+                // Ein dunkel gebautes Fenster hat auch dunkle Zeilen für Samstag und Sonntag.
+                using (var fenster = Hilfen.Hauptfenster())
+                {
+                    using (Hilfen.Beantworten(Einlesen.NeuerMitarbeiter, Einlesen.NeuerMitarbeiter))
+                        Hilfen.Rufe(fenster, "DateienLesen", new[] { new[] { Hilfen.Datei("Max.zeitnachweis", Einlesen.Handzettel) } });
+                    var ruhetage = Hilfen.Feld<DataGridView>(fenster, "gitterZeiten").Rows.Cast<DataGridViewRow>().Where(r => !r.DefaultCellStyle.BackColor.IsEmpty).ToList();
+                    Assert.Equal(2, ruhetage.Count);
+                    Assert.All(ruhetage, r => Assert.True(r.DefaultCellStyle.BackColor.GetBrightness() < 0.5f));
+                }
             }
             finally
             {
