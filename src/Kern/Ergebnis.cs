@@ -57,13 +57,14 @@ namespace TalraRio.Kern
 
         /// <summary>
         /// zeile.Von and zeile.Bis must both be set, because .Value throws otherwise. Hours come
-        /// from the matched section, rounded to two places.
+        /// from the matched section, rounded to two places; the date is the line's, also for a
+        /// section after midnight.
         /// </summary>
         internal void Fuege(Zeitzeile zeile, Zeitabschnitt treffer, Montagsbeginn montag)
         {
             var neu = new ErsatzrucheTag
             {
-                Datum = treffer.Beginn.Date,
+                Datum = zeile.Datum.Date,
                 Stunden = Math.Round((decimal)treffer.Dauer.TotalHours, 2),
                 FensterBeginn = montag.Beginn - ErsatzruheRechner.Fensterlaenge,
                 Wochenbeginn = montag.Beginn,

@@ -84,12 +84,12 @@ namespace TalraRio.Kern
                 Zuschlagstag zuschlag;
                 if (zuschlaege.TryGetValue(tag.Key, out zuschlag))
                 {
-                    // A holiday treated like Sunday puts its whole target into FeiertageFrei. Its
-                    // work does not count toward ArbeitBisSoll, and the day is never flagged as
-                    // under target.
+                    // A holiday treated like Sunday puts the target not covered by absence into
+                    // FeiertageFrei. Its work does not count toward ArbeitBisSoll, and the day is
+                    // never flagged as under target.
                     if (zuschlag.FeiertagWieSonntag)
                     {
-                        ergebnis.FeiertageFrei += soll;
+                        ergebnis.FeiertageFrei += Math.Max(0m, soll - abwesend);
                         continue;
                     }
 

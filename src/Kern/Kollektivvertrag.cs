@@ -166,8 +166,7 @@ namespace TalraRio.Kern
 
         public static Kollektivvertrag Metallgewerbe()
         {
-            // Built without Vorlage because Vorlage always sets HundertAbUhrzeit to zero, and this
-            // template needs 19:00. MehrarbeitZuschlag stays zero here.
+            // Built without Vorlage. MehrarbeitZuschlag stays zero here.
             return new Kollektivvertrag
             {
                 Name = NameMetall,
@@ -223,8 +222,8 @@ namespace TalraRio.Kern
         /// <summary>
         /// All arguments are positional and many share a type, so swapping two of them still
         /// compiles. Times are whole hours. MehrarbeitTagesgrenze follows from mehrarbeit: 9 when
-        /// it is above zero, otherwise 0. HundertAbUhrzeit is always zero and FeiertagWieSonntag
-        /// stays false.
+        /// it is above zero, otherwise 0. HundertAbUhrzeit is 19:00 when the n-th-overtime rule is
+        /// on, as in the metal trade, otherwise 0; FeiertagWieSonntag stays false.
         /// </summary>
         private static Kollektivvertrag Vorlage(string name, string titel, decimal wochenstunden, decimal mehrarbeit,
             decimal mehrarbeitZuschlag, decimal grund, decimal sonntag, decimal feiertag, decimal erhoeht,
@@ -249,7 +248,7 @@ namespace TalraRio.Kern
                 HundertVon = TimeSpan.FromHours(erhoehtVon),
                 HundertBis = TimeSpan.FromHours(erhoehtBis),
                 HundertAbUeberstunde = abUeberstunde,
-                HundertAbUhrzeit = TimeSpan.Zero,
+                HundertAbUhrzeit = abUeberstunde > 0 ? TimeSpan.FromHours(19) : TimeSpan.Zero,
                 HundertAm24Und31 = am24Und31,
                 NachtzulageVon = TimeSpan.FromHours(nachtVon),
                 NachtzulageBis = TimeSpan.FromHours(nachtBis),
