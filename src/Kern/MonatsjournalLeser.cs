@@ -258,9 +258,9 @@ namespace TalraRio.Kern
 
                 // Prüfung: die übernommenen Zeilen müssen zur Monatssumme im Journal passen
                 var istZeilen = person.Tage.Sum(t => t.Ist);
-                // Exact comparison with no tolerance. Each duration was already rounded to two
-                // places.
-                if (person.SummeIst.HasValue && person.SummeIst.Value != istZeilen)
+                // Exact comparison in whole minutes. Each duration was rounded to two places, so
+                // the rounded hours of several days can miss the total by hundredths.
+                if (person.SummeIst.HasValue && Math.Round(person.SummeIst.Value * 60) != person.Tage.Sum(t => Math.Round(t.Ist * 60)))
                 {
                     person.Warnungen.Add(string.Format(CultureInfo.CurrentCulture,
                         "Die Tage ergeben zusammen {0:0.00} Std. Ist, die Monatssumme im Journal nennt {1:0.00}. Wahrscheinlich wurde eine Zeile nicht gelesen.",

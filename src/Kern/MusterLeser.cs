@@ -392,6 +392,8 @@ namespace TalraRio.Kern
             if (eintrag.Datum == null)
             {
                 Match tagNr = Tagesnummer.Match(datum);
+                // A day and month without a year, such as "03.05.", counts with its day as well.
+                if (!tagNr.Success) tagNr = TagMonat.Match(datum);
                 int wert;
                 // Up to four non-digits may precede the day, so "Mo 3." gives 3. Whether the day
                 // fits the month is checked only in Monate.
@@ -594,6 +596,7 @@ namespace TalraRio.Kern
                     {
                         Datum = datum,
                         Beschreibung = eintrag.Beschreibung,
+                        StundenLautNachweis = eintrag.Stunden.GetValueOrDefault(),
                         SollStunden = (!sollGesetzt && soll != null ? soll.Value : 0),
                     });
                     sollGesetzt = true;

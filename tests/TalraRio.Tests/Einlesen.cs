@@ -137,6 +137,17 @@ namespace TalraRio.Tests
             }
         }
 
+        /// <summary>Drei Tage zu 7:20 ergeben die Monatssumme 22:00 genau, auch wenn jeder Tag auf 7,33 Std. gerundet ist.</summary>
+        [Fact]
+        public void MonatsjournalSummeInGanzenMinuten()
+        {
+            var monat = new MonatsjournalLeser().Auswerten(new System.Collections.Generic.List<string> { "Zeitraum von 01.03.2026 bis 31.03.2026",
+                "1023 Mustermann, Max Vollzeit", "Mo. 02.03. NB 07:00 - 14:20 7:20 7:20 0:00", "Di. 03.03. NB 07:00 - 14:20 7:20 7:20 0:00",
+                "Mi. 04.03. NB 07:00 - 14:20 7:20 7:20 0:00", "Monatssumme: 22:00 22:00 0:00 0:00 0:00 0:00 0:00 0:00 0:00 0:00" }).Single();
+            Assert.Equal(3, monat.Daten.Zeilen.Count);
+            Assert.Empty(monat.Warnungen);
+        }
+
         /// <summary>Von Hand erfasste Tage werden als .zeitnachweis gespeichert und gleich mit ihrer Ersatzruhe gelesen.</summary>
         [Fact]
         public void VonHandErfasstUndGelesen()
@@ -200,6 +211,29 @@ namespace TalraRio.Tests
             var gespeichert = new Aktenspeicher(Aktenspeicher.StandardPfad(), Hilfen.Schluessel);
             Assert.Single(gespeichert.Lies(null));
             Assert.True(gespeichert.Lesemuster.ContainsKey("Zeitsystem CSV"));
+        }
+
+        /// <summary>
+        /// Ein Lesemuster mit dem Monat im Kopf: ein Datum ohne Jahr zählt mit seinem Tag, und die Stunden einer Zeile
+        /// ohne Uhrzeit bleiben stehen.
+        /// </summary>
+        [Fact]
+        public void LesemusterMitMonatImKopf()
+        {
+            var muster = new Lesemuster { Name = "Zeitsystem CSV", Quelle = Musterquelle.Tabelle };
+            muster.Spalten[Musterfeld.Datum] = "Datum";
+            muster.Spalten[Musterfeld.Beschreibung] = "Art";
+            muster.Spalten[Musterfeld.Beginn] = "Von";
+            muster.Spalten[Musterfeld.Ende] = "Bis";
+            muster.Spalten[Musterfeld.Stunden] = "Std";
+            muster.Kopf[Musterfeld.Name] = "Name";
+            muster.Kopf[Musterfeld.Monat] = "Monat";
+            string csv = Hilfen.Datei("maerz.csv", "Name;Max Mustermann\nMonat;03/2026\nDatum;Art;Von;Bis;Std\n"
+                + "02.03.;Arbeit;07:00;15:00;8\n04.03.;Schulung;;;6\n");
+
+            var zeilen = Zeitnachweise.Lies(csv, Leseformat.Lesemuster, muster, null).Single().Daten.Zeilen;
+            Assert.Equal(new[] { 2, 4 }, zeilen.Select(z => z.Datum.Day));
+            Assert.Equal(6m, zeilen[1].StundenLautNachweis);
         }
 
         /// <summary>
