@@ -841,9 +841,10 @@ namespace TalraRio
         {
             var z = ergebnis.Zuschlag;
             if (z == null || z.Tage.Count == 0) return;
-            // Without an agreement in the model, the default agreement supplies the surcharge
+            // Without a model, or an agreement in it, the default agreement supplies the surcharge
             // rates and night hours.
-            var kv = z.Modell.Kollektivvertrag ?? Kollektivvertrag.Metallgewerbe();
+            var modell = z.Modell ?? ergebnis.Modell;
+            var kv = modell != null && modell.Kollektivvertrag != null ? modell.Kollektivvertrag : Kollektivvertrag.Metallgewerbe();
             // These two fields must be set before Zuschlagsspalten builds the rows below, because
             // it writes them into every line. Until then they hold "50 %" and "100 %".
             zuschlagGrund = Prozent(kv.Grundzuschlag);
@@ -851,7 +852,7 @@ namespace TalraRio
             var spalten = new[] { 0f, 62f, 95f, 140f, 180f, 228f, 276f, 318f, 368f, 430f, 490f };
             Stueck kopf;
             stuecke.Add(Stueck.Ueberschrift("Zeiten für die Zuschläge nach § 68 EStG"));
-            if (auswahl.Arbeitszeitmodell) stuecke.Add(Stueck.Absatz("Arbeitszeitmodell: " + z.Modell.Kurztext));
+            if (auswahl.Arbeitszeitmodell && modell != null) stuecke.Add(Stueck.Absatz("Arbeitszeitmodell: " + modell.Kurztext));
             stuecke.Add(kopf = Stueck.Tabellenkopf(new[] { "Datum", "Tag", "gearb.", "Soll",
                 "Sonntag", "Feiertag", "Nacht", NachtKopf(kv), "Über-\nstunden", "Zuschlag", "§ 68 EStG" }, spalten, true));
             stuecke.Add(Stueck.Linie());

@@ -93,14 +93,14 @@ namespace TalraRio
             Gespeichert = new List<string>();
             Aufbauen();
 
-            // A missing or nonexistent file opens a fresh sheet instead of failing.
+            // A missing, nonexistent or unreadable file opens a fresh sheet instead of failing.
             if (!string.IsNullOrEmpty(datei) && File.Exists(datei))
             {
                 // Eine schon erfasste Zeitaufzeichnung zum Ändern, etwa nach einem Vertipper
                 // im Vormonat. Beim Speichern wird sie ersetzt, nicht neben die alte gelegt.
                 ZettelLaden(datei);
             }
-            else
+            if (offeneDatei == null)
             {
                 // A new sheet starts on the month before today.
                 waehlerMonat.Value = DateTime.Today.AddMonths(-1);
@@ -208,6 +208,8 @@ namespace TalraRio
 
             Tooltips();
             Tooltiptext.UmbrechenFuer(this, hinweise);
+            // Der Hinweis hat keinen Container, der ihn mit dem Fenster freigibt.
+            Disposed += delegate { hinweise.Dispose(); };
 
             // Die Schriftstufe der Lesehilfe gilt auch hier; die Tabelle zieht bei jeder Änderung mit.
             M_Tools.LesehilfeFenster.Anmelden(this);
@@ -773,6 +775,7 @@ namespace TalraRio
             }
             catch (Exception ex)
             {
+                Cursor = Cursors.Default;
                 MessageBox.Show(this, "Das Bild ließ sich nicht öffnen: " + ex.Message, "Bild",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }

@@ -1514,8 +1514,9 @@ namespace TalraRio
                 return;
             }
             using (var vorschau = new PrintPreviewDialog())
+            using (PrintDocument dokument = DruckVorbereiten())
             {
-                vorschau.Document = DruckVorbereiten();
+                vorschau.Document = dokument;
                 vorschau.Width = M_Tools.LesehilfeFenster.Mass(this, 900);
                 vorschau.Height = M_Tools.LesehilfeFenster.Mass(this, 700);
                 vorschau.StartPosition = FormStartPosition.CenterParent;

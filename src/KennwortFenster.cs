@@ -56,6 +56,8 @@ namespace TalraRio
                 : "Das Kennwort, das du im Zahnrad unter „Kennwort für die Daten …“ festgelegt hast.");
             hinweise.SetToolTip(schaltAbbrechen, festlegen ? "Lässt das Kennwort, wie es ist." : "Ohne Kennwort bleiben die Daten verschlossen und unverändert.");
             Tooltiptext.UmbrechenFuer(this, hinweise);
+            // Der Hinweis hat keinen Container, der ihn mit dem Fenster freigibt.
+            Disposed += delegate { hinweise.Dispose(); };
 
             Gestaltung.Knopf(schaltOk, "checkmark", M_Tools.Knopfart.Haupt);
             Gestaltung.Knopf(schaltAbbrechen, "dismiss", M_Tools.Knopfart.Neben);

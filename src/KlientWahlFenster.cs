@@ -87,6 +87,8 @@ namespace TalraRio
             hinweise.SetToolTip(schaltUebernehmen, "Liest die Datei für diesen Klienten ein.");
             hinweise.SetToolTip(schaltAuslassen, "Liest diese Datei nicht ein. Die anderen werden weiter gelesen.");
             Tooltiptext.UmbrechenFuer(this, hinweise);
+            // Der Hinweis hat keinen Container, der ihn mit dem Fenster freigibt.
+            Disposed += delegate { hinweise.Dispose(); };
 
             Gestaltung.Knopf(schaltUebernehmen, "checkmark", M_Tools.Knopfart.Haupt);
             Gestaltung.Knopf(schaltAuslassen, "dismiss", M_Tools.Knopfart.Neben);

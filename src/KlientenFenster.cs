@@ -306,6 +306,8 @@ namespace TalraRio
 			this.hinweise.SetToolTip(this.knopfUebernehmen, "Speichert alle Klienten. Umbenannte nehmen ihre Mitarbeiter mit.");
 			this.hinweise.SetToolTip(this.knopfAbbrechen, "Schließt das Fenster, ohne etwas zu ändern.");
 			Tooltiptext.UmbrechenFuer(this, this.hinweise);
+			// Der Hinweis hat keinen Container, der ihn mit dem Fenster freigibt.
+			Disposed += delegate { this.hinweise.Dispose(); };
 
 			Gestaltung.Knopf(this.knopfNeu, "add", M_Tools.Knopfart.Neben);
 			Gestaltung.Knopf(this.knopfLoeschen, "delete", M_Tools.Knopfart.Neben);

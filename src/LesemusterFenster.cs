@@ -127,6 +127,8 @@ namespace TalraRio
             hinweise.SetToolTip(knopfUebernehmen, "Speichert die Lesemuster und schließt das Fenster.");
             hinweise.SetToolTip(knopfAbbrechen, "Schließt das Fenster, ohne etwas zu ändern.");
             Tooltiptext.UmbrechenFuer(this, hinweise);
+            // Der Hinweis hat keinen Container, der ihn mit dem Fenster freigibt.
+            Disposed += delegate { hinweise.Dispose(); };
 
             Gestaltung.Knopf(knopfNeu, "add", Knopfart.Neben);
             Gestaltung.Knopf(knopfBearbeiten, "edit", Knopfart.Neben);

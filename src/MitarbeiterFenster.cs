@@ -319,6 +319,8 @@ namespace TalraRio
                                 + "bleibt offen.");
             hinweise.SetToolTip(knopfSchliessen, "Schließt das Fenster. Warten noch Änderungen, fragt es vorher.");
             Tooltiptext.UmbrechenFuer(this, hinweise);
+            // Der Hinweis hat keinen Container, der ihn mit dem Fenster freigibt.
+            Disposed += delegate { hinweise.Dispose(); };
 
             // Die Knöpfe tragen Symbole.
             Gestaltung.Knopf(knopfNeu, "person_add", Knopfart.Neben);

@@ -305,9 +305,10 @@ public class ModellFenster : Form
   private void VorlagenListeFuellen ()
   {
     this.auswahlKv.Items.Clear ();
-    foreach (Modellvorlage v in speicher.Modelle.Values.OrderBy
-      (m => m.Name, StringComparer.CurrentCultureIgnoreCase))
-      this.auswahlKv.Items.Add (v);
+    if (speicher != null)
+      foreach (Modellvorlage v in speicher.Modelle.Values.OrderBy
+        (m => m.Name, StringComparer.CurrentCultureIgnoreCase))
+        this.auswahlKv.Items.Add (v);
   }
 
   /// <summary>Die Auswahlliste der Stände mit dem gewählten aufbauen und ihn<br />
@@ -346,10 +347,10 @@ public class ModellFenster : Form
   {
     fuellt = true;
     // DateTime.MinValue means "no start date": the box stays unticked. The picker still needs a
-    // date, so today is shown.
-    this.feldGueltigAb.Checked = stand.GueltigAb != DateTime.MinValue;
+    // date, so today is shown. The tick is set after the date, which ticks the picker again.
     this.feldGueltigAb.Value = stand.GueltigAb == DateTime.MinValue ? DateTime.Today
                                                                     : stand.GueltigAb;
+    this.feldGueltigAb.Checked = stand.GueltigAb != DateTime.MinValue;
     this.auswahlKv.SelectedItem = stand.Vorlage != null && this.auswahlKv.Items.Contains (stand.Vorlage)
                                   ? (object) stand.Vorlage : null;
     VertragZeigen (stand);

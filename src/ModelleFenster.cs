@@ -226,6 +226,8 @@ namespace TalraRio
             hinweise.SetToolTip(knopfAbbrechen, "Schließt das Fenster. Warten noch Änderungen, fragt es vorher.");
             hinweise.SetToolTip(teiler, "Zieh den grauen Spalt, um die Liste oder die Regeln breiter zu machen. Die Lage bleibt beim nächsten Öffnen.");
             Tooltiptext.UmbrechenFuer(this, hinweise);
+            // Der Hinweis hat keinen Container, der ihn mit dem Fenster freigibt.
+            Disposed += delegate { hinweise.Dispose(); };
 
             Gestaltung.Knopf(knopfNeu, "add", Knopfart.Neben);
             Gestaltung.Knopf(knopfKopie, "copy", Knopfart.Neben);

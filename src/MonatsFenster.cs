@@ -224,6 +224,8 @@ namespace TalraRio
             hinweise.SetToolTip(abbrechen,
                 "Schließt das Fenster, ohne etwas zu ändern.");
             Tooltiptext.UmbrechenFuer(this, hinweise);
+            // Der Hinweis hat keinen Container, der ihn mit dem Fenster freigibt.
+            Disposed += delegate { hinweise.Dispose(); };
             Gestaltung.Knopf(speichern, "save", M_Tools.Knopfart.Haupt);
             Gestaltung.Knopf(abbrechen, "dismiss", M_Tools.Knopfart.Neben);
             M_Tools.LesehilfeFenster.Anmelden(this);

@@ -201,6 +201,8 @@ namespace TalraRio
 			hinweise.SetToolTip(knopfSpeichern, "Speichert das Muster. Danach wählst du es beim Klienten als Leseformat.");
 			hinweise.SetToolTip(knopfAbbrechen, "Schließt das Fenster, ohne das Muster zu ändern.");
 			Tooltiptext.UmbrechenFuer(this, hinweise);
+			// Der Hinweis hat keinen Container, der ihn mit dem Fenster freigibt.
+			Disposed += delegate { hinweise.Dispose(); };
 
 			Gestaltung.Knopf(knopfDatei, "folder_open", Knopfart.Neben);
 			Gestaltung.Knopf(knopfSpeichern, "save", Knopfart.Haupt);
@@ -640,10 +642,9 @@ namespace TalraRio
 				return;
 			}
 			// Probe reads only muster, so AusFeldern has to run first. AusFeldern skips disabled
-			// boxes using the enabled state from before FelderSichtbar. Speichern runs AusFeldern
-			// again, so the saved template follows the enabled state at the moment of saving.
-			AusFeldern();
+			// boxes, so FelderSichtbar sets the enabled state for the chosen layout before it.
 			FelderSichtbar();
+			AusFeldern();
 			Probe();
 		}
 

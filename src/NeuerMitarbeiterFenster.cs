@@ -130,6 +130,8 @@ namespace TalraRio
             hinweise.SetToolTip(schaltUebernehmen, "Legt den Mitarbeiter mit dieser Wahl an und liest seinen Zeitnachweis ein.");
             hinweise.SetToolTip(schaltAuslassen, "Liest diesen Mitarbeiter nicht ein. Die anderen werden weiter gelesen.");
             Tooltiptext.UmbrechenFuer(this, hinweise);
+            // Der Hinweis hat keinen Container, der ihn mit dem Fenster freigibt.
+            Disposed += delegate { hinweise.Dispose(); };
 
             Gestaltung.Knopf(schaltUebernehmen, "checkmark", M_Tools.Knopfart.Haupt);
             Gestaltung.Knopf(schaltAuslassen, "dismiss", M_Tools.Knopfart.Neben);

@@ -42,6 +42,8 @@ namespace TalraRio
                     Windows.Data.Pdf.PdfPageRenderOptions optionen = new Windows.Data.Pdf.PdfPageRenderOptions();
                     optionen.DestinationWidth = 1400;
                     seite.RenderToStreamAsync(datenstrom, optionen).AsTask().GetAwaiter().GetResult();
+                    // Das Zeichnen lässt den Datenstrom an seinem Ende stehen.
+                    datenstrom.Seek(0);
                     using (Stream strom = datenstrom.AsStreamForRead())
                     using (var ram = new MemoryStream())
                     {

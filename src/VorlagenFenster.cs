@@ -141,8 +141,10 @@ namespace TalraRio
             Knopf(knopfUebernehmen, "Übernehmen", 120);
             knopfUebernehmen.Click += KnopfUebernehmen_Click;
             Knopf(knopfAbbrechen, "Abbrechen", 120);
-            // Cancel closes the dialog without touching the store.
+            // Cancel closes the dialog without touching the store, also past a cell still being
+            // checked.
             knopfAbbrechen.DialogResult = DialogResult.Cancel;
+            knopfAbbrechen.CausesValidation = false;
             knoepfe.Controls.Add(knopfUebernehmen);
             knoepfe.Controls.Add(knopfAbbrechen);
             hauptflaeche.Controls.Add(knoepfe, 0, 2);
@@ -163,6 +165,8 @@ namespace TalraRio
             TabelleHinweise();
             hinweise.SetToolTip(teiler, "Zieh den grauen Spalt, um die Liste oder die Werte breiter zu machen. Die Lage bleibt beim nächsten Öffnen.");
             Tooltiptext.UmbrechenFuer(this, hinweise);
+            // Der Hinweis hat keinen Container, der ihn mit dem Fenster freigibt.
+            Disposed += delegate { hinweise.Dispose(); };
 
             // Knöpfe gestalten, die Liste ruhig und ohne Rahmen
             Gestaltung.Knopf(knopfNeu, "copy", Knopfart.Neben);

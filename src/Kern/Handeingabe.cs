@@ -223,8 +223,10 @@ namespace TalraRio.Kern
                         continue;
                 }
                 DateTime datum;
-                // A line needs all seven fields and a date in yyyy-MM-dd; otherwise it is ignored.
-                if (t.Length < 7 || !DateTime.TryParseExact(t[0], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out datum))
+                decimal pause;
+                // A line needs all seven fields, a date in yyyy-MM-dd and a pause; otherwise it is ignored.
+                if (t.Length < 7 || !DateTime.TryParseExact(t[0], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out datum)
+                    || !decimal.TryParse(t[5], NumberStyles.Number, CultureInfo.InvariantCulture, out pause))
                     continue;
                 TimeSpan? von, bis, von2, bis2;
                 // Results are not checked, so an unreadable time becomes an empty time.
@@ -239,7 +241,7 @@ namespace TalraRio.Kern
                     Bis = bis,
                     Von2 = von2,
                     Bis2 = bis2,
-                    Pause = decimal.Parse(t[5], CultureInfo.InvariantCulture),
+                    Pause = pause,
                     Kuerzel = t[6].Trim()
                 });
             }
@@ -292,6 +294,9 @@ namespace TalraRio.Kern
                 else if ((t.Von != null) != (t.Bis != null))
                     warnungen.Add(string.Format(CultureInfo.CurrentCulture,
                         "{0:dd.MM.}: Beginn oder Ende fehlt, der Tag wurde nicht gerechnet.", t.Datum));
+                if ((t.Von2 != null || t.Bis2 != null) && (t.Von == null || t.Bis == null || t.Von2 == null || t.Bis2 == null))
+                    warnungen.Add(string.Format(CultureInfo.CurrentCulture,
+                        "{0:dd.MM.}: Beginn oder Ende fehlt, der zweite Abschnitt wurde nicht gerechnet.", t.Datum));
                 Tuple<string, string, bool> kuerzel = KuerzelZu(t.Kuerzel);
                 if (kuerzel != null)
                     monat.Zeilen.Add(new Zeitzeile

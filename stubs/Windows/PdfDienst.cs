@@ -23,10 +23,15 @@ namespace Windows.Foundation
 namespace Windows.Storage.Streams
 {
     public interface IInputStream { }
-    public interface IRandomAccessStream : IInputStream, System.IDisposable { }
+    public interface IRandomAccessStream : IInputStream, System.IDisposable
+    {
+        void Seek(ulong position);
+    }
 
+    // Leer, denn das Zeichnen, das ihn füllen würde, gibt es hier nicht.
     public sealed class InMemoryRandomAccessStream : IRandomAccessStream
     {
+        public void Seek(ulong position) { }
         public void Dispose() { }
     }
 }
