@@ -177,6 +177,17 @@ namespace TalraRio.Tests
             }
         }
 
+        /// <summary>Ein Lesemuster für CSV mit den Spalten Datum, Art, Von und Bis.</summary>
+        static Lesemuster CsvMuster()
+        {
+            var muster = new Lesemuster { Name = "Zeitsystem CSV", Quelle = Musterquelle.Tabelle };
+            muster.Spalten[Musterfeld.Datum] = "Datum";
+            muster.Spalten[Musterfeld.Beschreibung] = "Art";
+            muster.Spalten[Musterfeld.Beginn] = "Von";
+            muster.Spalten[Musterfeld.Ende] = "Bis";
+            return muster;
+        }
+
         /// <summary>
         /// Ein Lesemuster für eine CSV-Ausgabe, als Datei über das Lesemuster-Fenster übernommen, liest danach
         /// eine CSV-Datei dieses Aufbaus im Hauptfenster.
@@ -184,11 +195,7 @@ namespace TalraRio.Tests
         [Fact]
         public void CsvLiestUeberEinLesemuster()
         {
-            var muster = new Lesemuster { Name = "Zeitsystem CSV", Quelle = Musterquelle.Tabelle };
-            muster.Spalten[Musterfeld.Datum] = "Datum";
-            muster.Spalten[Musterfeld.Beschreibung] = "Art";
-            muster.Spalten[Musterfeld.Beginn] = "Von";
-            muster.Spalten[Musterfeld.Ende] = "Bis";
+            var muster = CsvMuster();
             muster.Spalten[Musterfeld.Pause] = "Pause";
             muster.Kopf[Musterfeld.Name] = "Name";
             muster.Kopf[Musterfeld.Klient] = "Firma";
@@ -220,11 +227,7 @@ namespace TalraRio.Tests
         [Fact]
         public void LesemusterMitMonatImKopf()
         {
-            var muster = new Lesemuster { Name = "Zeitsystem CSV", Quelle = Musterquelle.Tabelle };
-            muster.Spalten[Musterfeld.Datum] = "Datum";
-            muster.Spalten[Musterfeld.Beschreibung] = "Art";
-            muster.Spalten[Musterfeld.Beginn] = "Von";
-            muster.Spalten[Musterfeld.Ende] = "Bis";
+            var muster = CsvMuster();
             muster.Spalten[Musterfeld.Stunden] = "Std";
             muster.Kopf[Musterfeld.Name] = "Name";
             muster.Kopf[Musterfeld.Monat] = "Monat";
