@@ -240,9 +240,9 @@ namespace TalraRio
                 {
                     // Der Wochentag bekommt die Breite des längsten Namens, die
                     // Zahlen beginnen dann immer an derselben Stelle.
-                    float breite2 = Wochentage.Max(w => zeichner.MeasureString(w, schrift).Width);
+                    float wochentagBreite = Wochentage.Max(w => zeichner.MeasureString(w, schrift).Width);
                     zeichner.DrawString(tag.Groups[1].Value, schrift, Brushes.Black, links + anfang, y);
-                    zeichner.DrawString(tag.Groups[2].Value, schrift, Brushes.Black, links + anfang + breite2, y);
+                    zeichner.DrawString(tag.Groups[2].Value, schrift, Brushes.Black, links + anfang + wochentagBreite, y);
                     return;
                 }
                 if (!rechtsbuendig)
@@ -860,10 +860,10 @@ namespace TalraRio
             {
                 // Three parallel multi-line fields. Each category adds one line to all three, so
                 // hours, rate and paragraph stay on the same line within the row.
-                var zeilenkost = Zuschlagsspalten(tag);
-                var stunden = zeilenkost[0];
-                var zuschlag = zeilenkost[1];
-                var absatz = zeilenkost[2];
+                var zuschlagsspalten = Zuschlagsspalten(tag);
+                var stunden = zuschlagsspalten[0];
+                var zuschlag = zuschlagsspalten[1];
+                var absatz = zuschlagsspalten[2];
                 var zeile = Stueck.Tabellenzeile(new[] {
                     tag.Datum.ToString("dd.MM.yyyy", kultur),
                     tag.Datum.ToString("ddd", kultur),

@@ -112,7 +112,7 @@ namespace TalraRio
                 Gestaltung.Knopf(knopfWeiter, "save", Knopfart.Haupt);
                 weiterHinweis = "Übernimmt die Auswahl und fragt, wo die PDF gespeichert wird.";
 
-                var pdfform = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 6, 0, 0) };
+                var pdfbereich = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 6, 0, 0) };
                 wahlPdfEine.AutoSize = true;
                 wahlPdfEine.Text = "eine PDF-Datei mit allen Berichten";
                 wahlPdfJe.AutoSize = true;
@@ -120,15 +120,15 @@ namespace TalraRio
                 wahlPdfJe.Text = "je Mitarbeiter eine Datei";
                 wahlPdfEine.Checked = !auswahl.PdfJeMitarbeiter;
                 wahlPdfJe.Checked = auswahl.PdfJeMitarbeiter;
-                pdfform.Controls.Add(wahlPdfEine);
-                pdfform.Controls.Add(wahlPdfJe);
+                pdfbereich.Controls.Add(wahlPdfEine);
+                pdfbereich.Controls.Add(wahlPdfJe);
                 // The break after Querformat puts the PDF choice on its own line below the
                 // orientation.
                 formatbereich.SetFlowBreak(wahlQuerformat, true);
-                formatbereich.Controls.Add(pdfform);
+                formatbereich.Controls.Add(pdfbereich);
                 hinweise.SetToolTip(wahlPdfEine, "Alle Berichte hintereinander in einer Datei. Du wählst danach, wo sie gespeichert wird.");
                 hinweise.SetToolTip(wahlPdfJe, "Für jeden Mitarbeiter eine eigene Datei, benannt nach Klient, Mitarbeiter und Monat. Du wählst danach den Ordner.");
-                Tooltipstil.FuerFenster(pdfform, hinweise);
+                Tooltipstil.FuerFenster(pdfbereich, hinweise);
             }
             else if (ziel == Ausgabeziel.Kopieren)
             {

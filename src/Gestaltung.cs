@@ -91,12 +91,12 @@ internal static class Gestaltung {
                 Rectangle schirm = Screen.FromControl(fenster).WorkingArea;
                 // The frame sizes are subtracted so that the whole window, not just its client
                 // area, fits the screen.
-                int rand_breite = fenster.Width - fenster.ClientSize.Width;
-                int rand_hoehe = fenster.Height - fenster.ClientSize.Height;
+                int randBreite = fenster.Width - fenster.ClientSize.Width;
+                int randHoehe = fenster.Height - fenster.ClientSize.Height;
                 // Width and height are each at least the current client size and at least what the
                 // content needs, but no larger than the working area minus the frame. Example:
                 // needed 900, frame 16, working area 800 gives a client width of 784.
-                fenster.ClientSize = new Size(Math.Min(Math.Max(fenster.ClientSize.Width, noetig.Width), schirm.Width - rand_breite), Math.Min(Math.Max(fenster.ClientSize.Height, noetig.Height), schirm.Height - rand_hoehe));
+                fenster.ClientSize = new Size(Math.Min(Math.Max(fenster.ClientSize.Width, noetig.Width), schirm.Width - randBreite), Math.Min(Math.Max(fenster.ClientSize.Height, noetig.Height), schirm.Height - randHoehe));
                 if (fenster.Owner != null && fenster.StartPosition == FormStartPosition.CenterParent) {
                     Rectangle eigentuemer = fenster.Owner.Bounds;
                     // Centres on the owner but clamps only the left and top to the working area,

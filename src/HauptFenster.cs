@@ -717,9 +717,9 @@ namespace TalraRio
                     for (int i = 0; i < seiten.Length; i++)
                     {
                         Image bild = seiten[i].Image;
-                        using (var anDerLuft = new Bitmap(bild.Width, bild.Height))
+                        using (var seitenbild = new Bitmap(bild.Width, bild.Height))
                         {
-                            using (var zeichen = Graphics.FromImage(anDerLuft))
+                            using (var zeichen = Graphics.FromImage(seitenbild))
                             {
                                 // Wie im Druck weiß, nicht transparent.
                                 zeichen.Clear(Color.White);
@@ -727,7 +727,7 @@ namespace TalraRio
                                 // The path is expected to end in ".png"; "bild.png" yields
                                 // "bild-1.png", "bild-2.png" and so on. Without ".png" in the path
                                 // every page is written to the path itself.
-                                anDerLuft.Save(pfad.Replace(".png", "-" + (i + 1) + ".png"), System.Drawing.Imaging.ImageFormat.Png);
+                                seitenbild.Save(pfad.Replace(".png", "-" + (i + 1) + ".png"), System.Drawing.Imaging.ImageFormat.Png);
                             }
                         }
                     }
@@ -1266,7 +1266,7 @@ namespace TalraRio
             {
                 return zuschlagstag.Datum.Date;
             }
-            var tag = reihe.Tag as ErsatzrucheTag;
+            var tag = reihe.Tag as ErsatzruheTag;
             // Rows without a known Tag type, such as the sum row, yield MinValue, which callers
             // treat as "no date".
             return tag != null ? tag.Datum.Date : DateTime.MinValue;
@@ -1310,7 +1310,7 @@ namespace TalraRio
         {
             gitterErgebnis.Rows.Clear();
             Ergebnis ergebnis = auswertung.Ergebnis;
-            foreach (ErsatzrucheTag tagdaten in ergebnis.Tage)
+            foreach (ErsatzruheTag tagdaten in ergebnis.Tage)
             {
                 int nummer = gitterErgebnis.Rows.Add(
                     tagdaten.Datum.ToString("dd.MM.yyyy"),
@@ -1620,9 +1620,9 @@ namespace TalraRio
                 Cursor = Cursors.Default;
             }
             // Captured for the link: one file opens the file, several open the folder.
-            string ziel2 = neu.Count == 1 ? neu[0] : pdfOrdner;
+            string linkZiel = neu.Count == 1 ? neu[0] : pdfOrdner;
             Melden(neu.Count == 1 ? "PDF gespeichert: " + Path.GetFileName(neu[0]) : neu.Count + " PDF-Dateien gespeichert in " + Path.GetFileName(pdfOrdner),
-                () => Oeffne(ziel2), (neu.Count == 1 ? "Klick öffnet die PDF: " : "Klick öffnet den Ordner: ") + ziel2);
+                () => Oeffne(linkZiel), (neu.Count == 1 ? "Klick öffnet die PDF: " : "Klick öffnet den Ordner: ") + linkZiel);
         }
 
         /// <summary>Dateiname der PDF: Programmname, Klient, Monat und, bei einem Blatt, Mitarbeiter.</summary>

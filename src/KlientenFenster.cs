@@ -549,16 +549,16 @@ namespace TalraRio
 				// Checks every stand of every employee filed under the client's original name.
 				// Stands without an agreement are skipped. New clients are skipped because they
 				// have no employees.
-				string gestohlen = akten.Where(a => string.Equals(a.Klient, alt,
+				string inVerwendung = akten.Where(a => string.Equals(a.Klient, alt,
 						StringComparison.CurrentCultureIgnoreCase))
 					.SelectMany(a => a.Staende)
 					.Where(st => st.Kollektivvertrag != null && !klient.HatKollektivvertrag(st.Kollektivvertrag.Name))
 					.Select(st => st.Kollektivvertrag.Name).FirstOrDefault();
-				if (gestohlen != null)
+				if (inVerwendung != null)
 				{
 					this.liste.SelectedItem = klient;
 					MessageBox.Show(this, "Mitarbeiter von „" + klient.Name + "“ haben den Kollektivvertrag „"
-						+ gestohlen + "“. Hak ihn wieder an oder gib diesen Mitarbeitern unter „Mitarbeiter …“ zuerst einen anderen.",
+						+ inVerwendung + "“. Hak ihn wieder an oder gib diesen Mitarbeitern unter „Mitarbeiter …“ zuerst einen anderen.",
 						"Kollektivvertrag in Verwendung", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 					listeKv.Focus();
 					return;

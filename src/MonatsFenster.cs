@@ -48,19 +48,19 @@ namespace TalraRio
             MinimizeBox = false;
             MaximizeBox = false;
 
-            var tisch = new TableLayoutPanel
+            var tabelle = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
                 Padding = new Padding(14),
                 ColumnCount = 2,
                 RowCount = 7
             };
-            tisch.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 260F));
-            tisch.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            for (int i = 0; i < 7; i++) tisch.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            tabelle.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 260F));
+            tabelle.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
+            for (int i = 0; i < 7; i++) tabelle.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             // Erst im Fenster hat die Tabelle dessen Breite. Monos TableLayoutPanel kürzt ein Feld
             // fester Breite auf seine Zelle, und in der Anfangsgröße ist die zweite Spalte leer.
-            Controls.Add(tisch);
+            Controls.Add(tabelle);
 
             var erklaerung = new Label
             {
@@ -72,8 +72,8 @@ namespace TalraRio
                     + "Wunsch einen Teil ausbezahlt, trag die Stunden hier ein.",
                     akte.Mitarbeiter, monat, gutschrift)
             };
-            tisch.Controls.Add(erklaerung, 0, 0);
-            tisch.SetColumnSpan(erklaerung, 2);
+            tabelle.Controls.Add(erklaerung, 0, 0);
+            tabelle.SetColumnSpan(erklaerung, 2);
 
             var bezeichnungAus = new Label
             {
@@ -94,8 +94,8 @@ namespace TalraRio
             // the clamped figure back.
             feldAusbezahlt.Value = Math.Min(feldAusbezahlt.Maximum,
                 Math.Max(0M, akte.AusbezahltIm(monat)));
-            tisch.Controls.Add(bezeichnungAus, 0, 1);
-            tisch.Controls.Add(feldAusbezahlt, 1, 1);
+            tabelle.Controls.Add(bezeichnungAus, 0, 1);
+            tabelle.Controls.Add(feldAusbezahlt, 1, 1);
 
             var knopfZeile = new FlowLayoutPanel
             {
@@ -148,8 +148,8 @@ namespace TalraRio
                     + "mit wie vielen Stunden das Gleitzeitkonto des Mitarbeiters beginnt. "
                     + "Von da an rechnet das Programm den Stand Monat für Monat weiter."
             };
-            tisch.Controls.Add(bezeichnungGlz, 0, 2);
-            tisch.SetColumnSpan(bezeichnungGlz, 2);
+            tabelle.Controls.Add(bezeichnungGlz, 0, 2);
+            tabelle.SetColumnSpan(bezeichnungGlz, 2);
 
             var bezeichnungGlzAm = new Label
             {
@@ -171,8 +171,8 @@ namespace TalraRio
             {
                 feldGleitzeitStand.Enabled = feldGleitzeitAm.Checked;
             };
-            tisch.Controls.Add(bezeichnungGlzAm, 0, 3);
-            tisch.Controls.Add(feldGleitzeitAm, 1, 3);
+            tabelle.Controls.Add(bezeichnungGlzAm, 0, 3);
+            tabelle.Controls.Add(feldGleitzeitAm, 1, 3);
 
             var bezeichnungGlzStand = new Label
             {
@@ -192,11 +192,11 @@ namespace TalraRio
                 Math.Max(feldGleitzeitStand.Minimum, akte.GleitzeitAnfang));
             // The initial state has to be set here, since the handler only runs on later changes.
             feldGleitzeitStand.Enabled = feldGleitzeitAm.Checked;
-            tisch.Controls.Add(bezeichnungGlzStand, 0, 4);
-            tisch.Controls.Add(feldGleitzeitStand, 1, 4);
+            tabelle.Controls.Add(bezeichnungGlzStand, 0, 4);
+            tabelle.Controls.Add(feldGleitzeitStand, 1, 4);
 
-            tisch.Controls.Add(knopfZeile, 0, 5);
-            tisch.SetColumnSpan(knopfZeile, 2);
+            tabelle.Controls.Add(knopfZeile, 0, 5);
+            tabelle.SetColumnSpan(knopfZeile, 2);
 
             AcceptButton = speichern;
             CancelButton = abbrechen;

@@ -813,12 +813,12 @@ namespace TalraRio.Kern
                     akte.Staende.Add(verknuepfung.Value);
                 }
             }
-            foreach (var at in auszahlungen)
+            foreach (var auszahlung in auszahlungen)
             {
                 Mitarbeiterakte akte;
-                if (akten.TryGetValue(at.Key, out akte))
+                if (akten.TryGetValue(auszahlung.Key, out akte))
                 {
-                    akte.SetzeAuszahlung(at.Value.Key, at.Value.Value);
+                    akte.SetzeAuszahlung(auszahlung.Value.Key, auszahlung.Value.Value);
                 }
             }
             foreach (var geglaettet in geglaetteteGehaelter)
@@ -841,14 +841,14 @@ namespace TalraRio.Kern
         private string InhaltFassung3(System.Collections.Generic.IEnumerable<Mitarbeiterakte> akten)
         {
             System.Globalization.CultureInfo kultur = System.Globalization.CultureInfo.InvariantCulture;
-            var rohd = new System.Text.StringBuilder();
+            var inhalt = new System.Text.StringBuilder();
             // The marker goes first so the reader picks the tagged layout.
-            rohd.Append(Inhaltsfassung3).Append('\n');
+            inhalt.Append(Inhaltsfassung3).Append('\n');
             foreach (Kollektivvertrag v in Vorlagen.Values.OrderBy(k => k.Name))
             {
                 // Field positions must match the reader's indices. Optional fields belong at the
                 // end, where a shorter row takes defaults.
-                rohd.Append(string.Join(";", new[]
+                inhalt.Append(string.Join(";", new[]
                 {
                     "KV", Feld(v.Name), Feld(v.Titel),
                     v.Wochenstunden.ToString(kultur), v.MehrarbeitProWoche.ToString(kultur),
@@ -872,7 +872,7 @@ namespace TalraRio.Kern
                 // template it already knows.
                 foreach (Gehaltszeile zeile in v.Gehaltstabelle.Zeilen.OrderBy(z => z.GueltigAb))
                 {
-                    rohd.Append(string.Join(";", new[]
+                    inhalt.Append(string.Join(";", new[]
                     {
                         "GT", Feld(v.Name), zeile.GueltigAb.ToString("yyyy-MM-dd", kultur),
                         Feld(zeile.Gruppe), Feld(zeile.Stufe), zeile.Betrag.ToString(kultur)
@@ -884,7 +884,7 @@ namespace TalraRio.Kern
             {
                 // The Tage values are joined with ';' inside a single array slot, so in the row
                 // they become fields 17 to 23.
-                rohd.Append(string.Join(";", new[]
+                inhalt.Append(string.Join(";", new[]
                 {
                     "AM", Feld(m.Name), Feld(m.Beschreibung),
                     // Feld 3 bleibt leer.
@@ -905,7 +905,7 @@ namespace TalraRio.Kern
                 System.StringComparer.CurrentCultureIgnoreCase))
             {
                 // The name field is written, but the reader takes the name from the JSON.
-                rohd.Append("LM;").Append(Feld(muster.Name)).Append(';')
+                inhalt.Append("LM;").Append(Feld(muster.Name)).Append(';')
                     .Append(System.Convert.ToBase64String(
                         System.Text.Encoding.UTF8.GetBytes(muster.ZuJson()))).Append('\n');
             }
@@ -920,7 +920,7 @@ namespace TalraRio.Kern
             {
                 // Field 2 is empty and field 5 is filled only for the Lesemuster format. Template
                 // names follow from field 6.
-                rohd.Append(string.Join(";", new[] { "KL", Feld(klient.Name), string.Empty,
+                inhalt.Append(string.Join(";", new[] { "KL", Feld(klient.Name), string.Empty,
                         Feld(klient.Ordner), klient.Format.ToString(),
                         klient.Format == Leseformat.Lesemuster ? Feld(klient.Muster) : string.Empty }
                     .Concat(klient.Kollektivvertraege.Select(Feld)))).Append('\n');
@@ -928,12 +928,12 @@ namespace TalraRio.Kern
             foreach (Mitarbeiterakte akte in liste
                 .OrderBy(a => a.Klient).ThenBy(a => a.Mitarbeiter))
             {
-                rohd.Append(string.Join(";", new[] { "MA", Feld(akte.Klient), Feld(akte.Mitarbeiter),
+                inhalt.Append(string.Join(";", new[] { "MA", Feld(akte.Klient), Feld(akte.Mitarbeiter),
                     Feld(akte.Sozialversicherungsnummer), Feld(akte.Personalnummer) })).Append('\n');
                 // Der Verlauf nach dem Gültigkeitsdatum; der Name der Vorlage steht im Feld der Zeile.
                 foreach (Arbeitszeitmodell stand in akte.Staende.OrderBy(s => s.GueltigAb))
                 {
-                    rohd.Append(string.Join(";", new[]
+                    inhalt.Append(string.Join(";", new[]
                     {
                         "ST", Feld(akte.Klient), Feld(akte.Mitarbeiter),
                         stand.GueltigAb == System.DateTime.MinValue ? string.Empty : stand.GueltigAb.ToString("yyyy-MM-dd", kultur),
@@ -955,18 +955,18 @@ namespace TalraRio.Kern
                 }
                 foreach (var a in akte.Auszahlungen.OrderBy(a => a.Key))
                 {
-                    rohd.Append(string.Join(";", new[] { "AZ", Feld(akte.Klient), Feld(akte.Mitarbeiter),
+                    inhalt.Append(string.Join(";", new[] { "AZ", Feld(akte.Klient), Feld(akte.Mitarbeiter),
                         a.Key.ToString("yyyy-MM", kultur), a.Value.ToString(kultur) })).Append('\n');
                 }
                 // A GA row is written only when a start date is set.
                 if (akte.GleitzeitAnfangAm.HasValue)
                 {
-                    rohd.Append(string.Join(";", new[] { "GA", Feld(akte.Klient), Feld(akte.Mitarbeiter),
+                    inhalt.Append(string.Join(";", new[] { "GA", Feld(akte.Klient), Feld(akte.Mitarbeiter),
                         akte.GleitzeitAnfangAm.Value.ToString("yyyy-MM-dd", kultur),
                         akte.GleitzeitAnfang.ToString(kultur) })).Append('\n');
                 }
             }
-            return rohd.ToString();
+            return inhalt.ToString();
         }
 
         /// <summary>
@@ -1071,11 +1071,11 @@ namespace TalraRio.Kern
                 // password.
                 byte[] verschluesselt = Datentresor.Verschluesseln(
                     System.Text.Encoding.UTF8.GetBytes(InhaltFassung3(akten)), datenschluessel, Kennwort);
-                var rohd = new System.Text.StringBuilder();
-                rohd.AppendLine(Kennung);
+                var inhalt = new System.Text.StringBuilder();
+                inhalt.AppendLine(Kennung);
                 // InsertLineBreaks breaks the Base64 into lines of 76 characters; the reader joins
                 // all lines after the marker.
-                rohd.AppendLine(System.Convert.ToBase64String(verschluesselt,
+                inhalt.AppendLine(System.Convert.ToBase64String(verschluesselt,
                     System.Base64FormattingOptions.InsertLineBreaks));
                 // Backups are copied from the still unchanged old file, and only once; an existing
                 // backup is never overwritten.
@@ -1091,7 +1091,7 @@ namespace TalraRio.Kern
                 // old file intact. File.Replace swaps the new file in; File.Move creates the very
                 // first file.
                 string temp = pfad + ".neu";
-                System.IO.File.WriteAllText(temp, rohd.ToString(), System.Text.Encoding.UTF8);
+                System.IO.File.WriteAllText(temp, inhalt.ToString(), System.Text.Encoding.UTF8);
                 if (System.IO.File.Exists(pfad))
                 {
                     // The null argument means Replace keeps no extra backup.
@@ -1207,11 +1207,11 @@ namespace TalraRio.Kern
         {
             var felder = new System.Collections.Generic.List<string>();
             var aktuell = new System.Text.StringBuilder();
-            bool imGansSatz = false;
+            bool inAnfuehrung = false;
             for (int i = 0; i < zeile.Length; i++)
             {
                 char z = zeile[i];
-                if (imGansSatz)
+                if (inAnfuehrung)
                 {
                     if (z == '"')
                     {
@@ -1225,7 +1225,7 @@ namespace TalraRio.Kern
                         {
                             // A single quote closes the field; characters after it, up to the next
                             // ';', are appended unquoted.
-                            imGansSatz = false;
+                            inAnfuehrung = false;
                         }
                     }
                     else
@@ -1235,7 +1235,7 @@ namespace TalraRio.Kern
                 }
                 else if (z == '"' && aktuell.Length == 0)
                 {
-                    imGansSatz = true;
+                    inAnfuehrung = true;
                 }
                 else if (z == ';')
                 {

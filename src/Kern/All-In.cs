@@ -377,7 +377,7 @@ namespace TalraRio.Kern
          {
             // Drops null entries and those with an unset Monat. For a duplicated month, only the
             // first entry is kept.
-            var deck = gruppe.Where(d => d != null && d.Monat != System.DateTime.MinValue).GroupBy(d => d.Monat).Select(g => g.First()).OrderBy(d => d.Monat).ToList();
+            var monate = gruppe.Where(d => d != null && d.Monat != System.DateTime.MinValue).GroupBy(d => d.Monat).Select(g => g.First()).OrderBy(d => d.Monat).ToList();
             // Every entry, including duplicates, gets a Gesamt, but its months come from the
             // de-duplicated list.
             foreach (var d in gruppe.Where(d => d != null))
@@ -391,7 +391,7 @@ namespace TalraRio.Kern
                Grenzen(d.Zeitraum, d.Monat, out var von, out var bis);
                // Each month gets its own instance, even when several months share the same period.
                var gesamt = new AllInZeitraum { Art = d.Zeitraum, Von = von, Bis = bis };
-               gesamt.Monate.AddRange(deck.Where(x => x.Monat >= von && x.Monat <= bis));
+               gesamt.Monate.AddRange(monate.Where(x => x.Monat >= von && x.Monat <= bis));
                d.Gesamt = gesamt;
             }
          }

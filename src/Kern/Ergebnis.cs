@@ -15,7 +15,7 @@ namespace TalraRio.Kern
         public string Mitarbeiter { get; set; }
         public string Personalnummer { get; set; }
         public DateTime Monat { get; set; }
-        public List<ErsatzrucheTag> Tage { get; private set; }
+        public List<ErsatzruheTag> Tage { get; private set; }
         public List<string> Hinweise { get; private set; }
         public List<Erklaerung> Erklaerungen { get; private set; }
         public List<Tagesruhe> Tagesruhen { get; private set; }
@@ -43,7 +43,7 @@ namespace TalraRio.Kern
             Klient = string.Empty;
             Mitarbeiter = string.Empty;
             Personalnummer = string.Empty;
-            Tage = new List<ErsatzrucheTag>();
+            Tage = new List<ErsatzruheTag>();
             Hinweise = new List<string>();
             Erklaerungen = new List<Erklaerung>();
             Tagesruhen = new List<Tagesruhe>();
@@ -62,7 +62,7 @@ namespace TalraRio.Kern
         /// </summary>
         internal void Fuege(Zeitzeile zeile, Zeitabschnitt treffer, Montagsbeginn montag)
         {
-            var neu = new ErsatzrucheTag
+            var neu = new ErsatzruheTag
             {
                 Datum = zeile.Datum.Date,
                 Stunden = Math.Round((decimal)treffer.Dauer.TotalHours, 2),

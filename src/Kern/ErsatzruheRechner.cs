@@ -240,8 +240,8 @@ namespace TalraRio.Kern
             if (!beginne.Any(m => m.Beginn.Date == naechsterMontag))
             {
                 // Flagged as assumed, so the explanations mark their figures as provisional.
-                var vorlaufig = UeblicherMontagsbeginn(daten);
-                beginne.Add(new Montagsbeginn(naechsterMontag + vorlaufig, true));
+                var ueblicherBeginn = UeblicherMontagsbeginn(daten);
+                beginne.Add(new Montagsbeginn(naechsterMontag + ueblicherBeginn, true));
             }
 
             return beginne.OrderBy(m => m.Beginn);

@@ -61,7 +61,7 @@ namespace TalraRio.Kern
     /// <summary>
     /// Ein Tag der Ersatzruhe.
     /// </summary>
-    public class ErsatzrucheTag
+    public class ErsatzruheTag
     {
         public DateTime Datum { get; set; }
         public decimal Stunden { get; set; }

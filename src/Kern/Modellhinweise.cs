@@ -130,8 +130,8 @@ namespace TalraRio.Kern
                 // Sonntag und Feiertag haben im Nachweis keine Sollzeit
                 if (tag.Key.DayOfWeek == DayOfWeek.Sunday || Feiertage.IstFeiertag(tag.Key)) continue;
                 Arbeitszeitmodell modell = modellAm(tag.Key);
-                // Only days whose model has a template are collected. So modell2 below, taken for
-                // the same day as the first entry, always has a Vorlage.
+                // Only days whose model has a template are collected. So modellAmErsten below, taken
+                // for the same day as the first entry, always has a Vorlage.
                 if (modell.Vorlage == null) continue;
                 // A day can have several rows, and the largest target among them counts.
                 decimal soll = tag.Max(z => z.SollStunden);
@@ -144,14 +144,14 @@ namespace TalraRio.Kern
             if (abweichungen.Count < 3) return null;
             // The days were sorted, so the example is the earliest differing day.
             KeyValuePair<DateTime, decimal> erste = abweichungen[0];
-            Arbeitszeitmodell modell2 = modellAm(erste.Key);
+            Arbeitszeitmodell modellAmErsten = modellAm(erste.Key);
             return string.Format(kultur,
                 "An {0} Werktagen weicht die Sollzeit im Zeitnachweis von den Stunden je Wochentag " +
                 "des Modells „{1}“ ab, etwa am {2:ddd dd.MM.}: Nachweis {3}, Modell {4}. " +
                 "Gerechnet wird mit dem Nachweis. Prüf, ob das Modell zum Mitarbeiter passt.",
-                abweichungen.Count, modell2.Vorlage.Name, erste.Key,
+                abweichungen.Count, modellAmErsten.Vorlage.Name, erste.Key,
                 StundenKonverter.Text(TimeSpan.FromHours((double)erste.Value)),
-                StundenKonverter.Text(TimeSpan.FromHours((double)modell2.NormalarbeitszeitAm(erste.Key))));
+                StundenKonverter.Text(TimeSpan.FromHours((double)modellAmErsten.NormalarbeitszeitAm(erste.Key))));
         }
     }
 }

@@ -241,11 +241,11 @@ namespace TalraRio.Kern
             // Rounded to whole minutes per day. For example, 38.5 h gives 462 min (7:42), and 39.9
             // h gives 478.8, which rounds to 479 min. The five days then add up to 39.92, not
             // 39.9.
-            TimeSpan fuenfzehn = TimeSpan.FromMinutes(
+            TimeSpan jeTag = TimeSpan.FromMinutes(
                 Math.Round((double)stunden * 60 / 5));
             // Saturday and Sunday are always reset to 0:00, so any weekend hours set earlier are
             // lost.
-            Tage = new TimeSpan[] { fuenfzehn, fuenfzehn, fuenfzehn, fuenfzehn, fuenfzehn,
+            Tage = new TimeSpan[] { jeTag, jeTag, jeTag, jeTag, jeTag,
                 TimeSpan.Zero, TimeSpan.Zero };
         }
 

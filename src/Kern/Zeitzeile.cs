@@ -91,16 +91,16 @@ namespace TalraRio.Kern {
                 pausenStartNorm = dauer - pause;
 
             List<Zeitabschnitt> ergebnis = new List<Zeitabschnitt>();
-            TimeSpan kum = TimeSpan.Zero;
+            TimeSpan kumuliert = TimeSpan.Zero;
             TimeSpan pausenEnde = pausenStartNorm + pause;
 
             foreach (Zeitabschnitt b in bloecke) {
-                TimeSpan v = kum;
-                TimeSpan n = kum + b.Dauer;
-                kum = n;
+                TimeSpan vorher = kumuliert;
+                TimeSpan nachher = kumuliert + b.Dauer;
+                kumuliert = nachher;
 
                 // Blocks lying wholly before or after the pause window are kept unchanged.
-                if (n <= pausenStartNorm || v >= pausenEnde) {
+                if (nachher <= pausenStartNorm || vorher >= pausenEnde) {
                     ergebnis.Add(b);
                     continue;
                 }
@@ -108,11 +108,11 @@ namespace TalraRio.Kern {
                 // A block straddling the window is split into a part before and a part after it. A
                 // block inside the window is dropped. The strict comparisons prevent zero-length
                 // pieces.
-                if (v < pausenStartNorm) {
-                    ergebnis.Add(new Zeitabschnitt(b.Beginn, b.Beginn + (pausenStartNorm - v)));
+                if (vorher < pausenStartNorm) {
+                    ergebnis.Add(new Zeitabschnitt(b.Beginn, b.Beginn + (pausenStartNorm - vorher)));
                 }
-                if (n > pausenEnde) {
-                    ergebnis.Add(new Zeitabschnitt(b.Beginn + (pausenEnde - v), b.Ende));
+                if (nachher > pausenEnde) {
+                    ergebnis.Add(new Zeitabschnitt(b.Beginn + (pausenEnde - vorher), b.Ende));
                 }
             }
 

@@ -80,7 +80,7 @@ namespace TalraRio.Kern
                 // These are whole shifts from Von to end, pauses included, merged across rows.
                 // They are used only for the night minimum duration. Every work-day row must have
                 // Von and Bis.
-                List<Zeitabschnitt> bau = Vereinige(tag.Select(z => new Zeitabschnitt(z.Datum.Date.Add(z.Von.Value), Arbeitsende(z))).ToList());
+                List<Zeitabschnitt> schichten = Vereinige(tag.Select(z => new Zeitabschnitt(z.Datum.Date.Add(z.Von.Value), Arbeitsende(z))).ToList());
 
                 Zuschlagstag eintrag = new Zuschlagstag();
                 eintrag.Datum = tag.Key;
@@ -98,7 +98,7 @@ namespace TalraRio.Kern
                 // day separately.
                 List<Zeitabschnitt> sonntagsArbeit = Schnitt(abschnitte, a => a.Beginn.DayOfWeek == DayOfWeek.Sunday);
                 List<Zeitabschnitt> feiertagsArbeit = Schnitt(abschnitte, a => Feiertage.IstFeiertag(a.Beginn.Date));
-                List<Zeitabschnitt> nachtArbeit = Nachtbloecke(bau, abschnitte);
+                List<Zeitabschnitt> nachtArbeit = Nachtbloecke(schichten, abschnitte);
 
                 // Pro Tag gilt das Modell dieses Tages.
                 Arbeitszeitmodell modellTag = modellAm(tag.Key);
