@@ -1447,7 +1447,7 @@ namespace TalraRio
             stuecke.Add(Stueck.Tabellenzeile(new[] { "Überstunden im Monat", d.UeberstundenGesamt.ToString("0.00", kultur), string.Empty }, spalten, true));
             // The cap for Abs 2 depends on the evaluated month.
             stuecke.Add(Stueck.Tabellenzeile(new[] { string.Format(kultur, "Abs 2: Zuschläge der ersten {0}, höchstens 50 % und {1:0} Euro", d.BeguenstigteUeberstunden, Zuschlagszeiten.Absatz2HoechstbetragIm(d.Monat)), (d.BeguenstigtMit50 + d.BeguenstigtMit100).ToString("0.00", kultur), d.SteuerfreiAbsatz2.ToString("0.00", kultur) }, spalten, true));
-            stuecke.Add(Stueck.Tabellenzeile(new[] { string.Format(kultur, "Abs 1: Sonntag, Feiertag, Nacht, höchstens {0:0} Euro", new decimal(400)), string.Empty, d.SteuerfreiAbsatz1.ToString("0.00", kultur) }, spalten, true));
+            stuecke.Add(Stueck.Tabellenzeile(new[] { string.Format(kultur, "Abs 1: Sonntag, Feiertag, Nacht, höchstens {0:0} Euro", Zuschlagszeiten.Absatz1Hoechstbetrag), string.Empty, d.SteuerfreiAbsatz1.ToString("0.00", kultur) }, spalten, true));
             stuecke.Add(Stueck.Linie());
             stuecke.Add(Stueck.Absatz("Die Zuschläge sind aus dem All-In-Gehalt herausgerechnet, mit dem Stundensatz des KV-Mindestgehalts. Schmutz-, Erschwernis- und Gefahrenzulagen zählen zur Grenze nach Abs 1 dazu, stehen aber nicht im Zeitnachweis. Maßgeblich ist die Abrechnung."));
         }

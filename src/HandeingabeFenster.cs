@@ -934,7 +934,7 @@ namespace TalraRio
 
             DateTime monat = new DateTime(waehlerMonat.Value.Year, waehlerMonat.Value.Month, 1);
             // Beim Ändern einer erfassten Zeitaufzeichnung wird die Datei ersetzt, nicht daneben gelegt.
-            string datei = offeneDatei ?? Path.Combine(Ordner, Ausgabe.Dateiname(klient + " " + mitarbeiter + " " + monat.ToString("yyyy-MM", CultureInfo.InvariantCulture)) + ".zeitnachweis");
+            string datei = offeneDatei ?? Path.Combine(Ordner, Ausgabe.Dateiname(klient + " " + mitarbeiter + " " + monat.ToString("yyyy-MM", CultureInfo.InvariantCulture)) + Handeingabe.Endung);
             // The overwrite question is only asked for a new sheet whose name already exists. An
             // opened file is replaced without asking.
             if (offeneDatei == null && File.Exists(datei)

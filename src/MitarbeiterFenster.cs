@@ -165,8 +165,8 @@ namespace TalraRio
             gitter.Columns.Add(new DataGridViewTextBoxColumn() { Name = "stand", HeaderText = "Stand", ReadOnly = true, FillWeight = 70F });
             gitter.Columns[0].ToolTipText = "Der Mitarbeiter, so wie er im Zeitnachweis steht. Doppelklick öffnet ihn zum Bearbeiten.";
             gitter.Columns[1].ToolTipText = "Personalnummer laut Zeitnachweis.";
-            gitter.Columns[2].ToolTipText = "Der Kollektivvertrag des jüngsten Stands, aus den Kollektivverträgen des Klienten. Klick zum Ändern.";
-            gitter.Columns[3].ToolTipText = "Das Arbeitszeitmodell des jüngsten Stands. Klick zum Ändern.";
+            gitter.Columns[SpalteKv].ToolTipText = "Der Kollektivvertrag des jüngsten Stands, aus den Kollektivverträgen des Klienten. Klick zum Ändern.";
+            gitter.Columns[SpalteModell].ToolTipText = "Das Arbeitszeitmodell des jüngsten Stands. Klick zum Ändern.";
             gitter.Columns[4].ToolTipText = "Ab wann der jüngste Stand gilt und wie viele Stände der Mitarbeiter hat.";
             // Commits each combo pick at once, so CellValueChanged fires on the pick and not only
             // when the cell is left.

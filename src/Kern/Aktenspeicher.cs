@@ -325,7 +325,7 @@ namespace TalraRio.Kern
             }
             // If the fallback name is missing, the first model by name is used, compared in the
             // current culture ignoring case. First throws when there is no model at all.
-            if (!Modelle.TryGetValue("Metallgewerbe 38,5 Gleitzeit", out modell))
+            if (!Modelle.TryGetValue(Modellvorlage.NameMetall, out modell))
             {
                 return Modelle.Values.OrderBy(m => m.Name,
                     System.StringComparer.CurrentCultureIgnoreCase).First();
@@ -534,7 +534,7 @@ namespace TalraRio.Kern
             }
             // Precondition: "Metallgewerbe Angestellte" exists, either in the data or among the
             // supplied templates. Otherwise the indexer throws KeyNotFoundException.
-            return Vorlagen["Metallgewerbe Angestellte"];
+            return Vorlagen[Kollektivvertrag.NameMetall];
         }
 
         /// <summary>
@@ -613,7 +613,7 @@ namespace TalraRio.Kern
                     // Bruttolohn, Monatsfaktor 4,33, ohne Quellenangabe.
                     vorlage.Gehaltstabelle.Art = f.Count > 25 && f[25] == "Stundenlohn" ? Entgeltart.Stundenlohn : Entgeltart.Bruttolohn;
                     // When the field is missing or unreadable, the factor is 4.33.
-                    vorlage.Gehaltstabelle.Monatsfaktor = f.Count > 26 ? Zahl(f[26], 4.33m, kultur) : 4.33m;
+                    vorlage.Gehaltstabelle.Monatsfaktor = f.Count > 26 ? Zahl(f[26], Gehaltstabelle.StandardMonatsfaktor, kultur) : Gehaltstabelle.StandardMonatsfaktor;
                     vorlage.Gehaltstabelle.Quelle = f.Count > 27 ? f[27] : string.Empty;
                     // A later KV row with the same name replaces the earlier one, together with
                     // any GT rows already attached to it.

@@ -187,7 +187,7 @@ namespace TalraRio.Kern
          get
          {
             // Capped at 400 per month, however many hours there are.
-            return System.Math.Round(System.Math.Min(Absatz1Mit50 * Stundensatz * Grundzuschlag / 100m + Absatz1Mit100 * Stundensatz * ErhoehterZuschlag / 100m + WertNachtzulage + WertSonnFeiertag, 400m), 2, MidpointRounding.AwayFromZero);
+            return System.Math.Round(System.Math.Min(Absatz1Mit50 * Stundensatz * Grundzuschlag / 100m + Absatz1Mit100 * Stundensatz * ErhoehterZuschlag / 100m + WertNachtzulage + WertSonnFeiertag, Zuschlagszeiten.Absatz1Hoechstbetrag), 2, MidpointRounding.AwayFromZero);
          }
       }
 
