@@ -307,14 +307,14 @@ namespace TalraRio
             // The header needs the lower of the last button row and the second label, plus one
             // gap.
             var gebraucht = Math.Max(zeile + rad, schriftMonat.Bottom) + rand;
-            var hoehen = (float)(gebraucht + kopfbereich.Margin.Vertical);
+            float kopfhoehe = gebraucht + kopfbereich.Margin.Vertical;
             var zeilenhoehe = gliederung.RowStyles[1];
             // Row 1 of the layout holds the header. It is only set when it differs by more than
             // half a pixel, since each change lays out the table again and can resize the header,
             // which calls this method again.
-            if (zeilenhoehe.SizeType != SizeType.Absolute || Math.Abs(zeilenhoehe.Height - hoehen) > 0.5f)
+            if (zeilenhoehe.SizeType != SizeType.Absolute || Math.Abs(zeilenhoehe.Height - kopfhoehe) > 0.5f)
             {
-                gliederung.RowStyles[1] = new RowStyle(SizeType.Absolute, hoehen);
+                gliederung.RowStyles[1] = new RowStyle(SizeType.Absolute, kopfhoehe);
             }
             if (kopfbereich.Height != gebraucht)
             {

@@ -298,7 +298,7 @@ public class ModellFenster : Form
     // selection empty.
     this.auswahlVertrag.SelectedItem = stand.Kollektivvertrag != null
                                        && this.auswahlVertrag.Items.Contains (stand.Kollektivvertrag)
-                                       ? (object) stand.Kollektivvertrag : null;
+                                       ? stand.Kollektivvertrag : null;
     fuellt = uebernahme;
   }
 
@@ -352,7 +352,7 @@ public class ModellFenster : Form
                                                                     : stand.GueltigAb;
     this.feldGueltigAb.Checked = stand.GueltigAb != DateTime.MinValue;
     this.auswahlKv.SelectedItem = stand.Vorlage != null && this.auswahlKv.Items.Contains (stand.Vorlage)
-                                  ? (object) stand.Vorlage : null;
+                                  ? stand.Vorlage : null;
     VertragZeigen (stand);
     this.hakenGleitzeit.Checked = stand.MitGleitzeit;
     // The rule fields are only displayed. Uebernehmen does not read them back, because their
@@ -580,7 +580,7 @@ public class ModellFenster : Form
     this.auswahlGruppe.SelectedItem = this.auswahlGruppe.Items.Cast<string> ()
                                         .FirstOrDefault (g => string.Equals
                                           (g, gruppe ?? string.Empty, StringComparison.CurrentCultureIgnoreCase))
-                                      ?? (object) string.Empty;
+                                      ?? string.Empty;
     // The step follows the same rule as the group: from the stand while filling, otherwise the
     // current selection, falling back to the stand's step.
     StufenFuellen (uebernahme && stand != null ? stand.Stufe

@@ -64,7 +64,7 @@ namespace TalraRio.Kern {
         /// Uses the rounded Absatz 2 total, capped at the yearly count. For example, 20.5 h in 2025
         /// gives 18, and 12 h gives 12.
         /// </summary>
-        public decimal UeberstundenAbsatz2Beguenstigt { get { return System.Math.Min(UeberstundenAbsatz2, (decimal)BeguenstigteUeberstunden); } }
+        public decimal UeberstundenAbsatz2Beguenstigt { get { return System.Math.Min(UeberstundenAbsatz2, BeguenstigteUeberstunden); } }
         public decimal Mehrarbeit { get { return Runde(Tage.Sum(t => t.Mehrarbeit)); } }
         public decimal TeilzeitMehrarbeit { get { return Runde(Tage.Sum(t => t.TeilzeitMehrarbeit)); } }
         public decimal TeilzeitZuschlagsfrei { get { return Runde(Tage.Sum(t => t.TeilzeitZuschlagsfrei)); } }
