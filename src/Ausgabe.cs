@@ -68,8 +68,8 @@ namespace TalraRio
             // All offsets count UTF-8 bytes, not characters.
             int anfang = kopf + utf8.GetByteCount("<html><head><meta charset=\"utf-8\"></head><body><!--StartFragment-->");
             int ende = anfang + utf8.GetByteCount(fragment);
-            int aus = ende + utf8.GetByteCount("<!--EndFragment--></body></html>");
-            return string.Format(Vorlage, kopf, aus, anfang, ende)
+            int gesamt = ende + utf8.GetByteCount("<!--EndFragment--></body></html>");
+            return string.Format(Vorlage, kopf, gesamt, anfang, ende)
                 + "<html><head><meta charset=\"utf-8\"></head><body><!--StartFragment-->"
                 + fragment + "<!--EndFragment--></body></html>";
         }

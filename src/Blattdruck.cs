@@ -1181,8 +1181,8 @@ namespace TalraRio
             stuecke.Add(Stueck.Linie());
             foreach (var art in arten)
             {
-                var aus = nichtleistungen.Where(n => string.Equals(n.Art, art, StringComparison.CurrentCultureIgnoreCase)).ToList();
-                stuecke.Add(Stueck.Tabellenzeile(new[] { art, aus.Sum(n => n.Tage).ToString(kultur), aus.Sum(n => n.Stunden).ToString("0.00", kultur) }, spalten, true));
+                var derArt = nichtleistungen.Where(n => string.Equals(n.Art, art, StringComparison.CurrentCultureIgnoreCase)).ToList();
+                stuecke.Add(Stueck.Tabellenzeile(new[] { art, derArt.Sum(n => n.Tage).ToString(kultur), derArt.Sum(n => n.Stunden).ToString("0.00", kultur) }, spalten, true));
             }
             stuecke.Add(Stueck.Linie());
             stuecke.Add(Stueck.Abstand(8f));

@@ -49,7 +49,7 @@ namespace TalraRio.Kern
         {
             // Stepping back one day from the first of the next month gives 28, 29, 30 or 31 as the
             // month requires.
-            get { DateTime e = ErsterTag; e = e.AddMonths(1); return e.AddDays(-1); }
+            get { return ErsterTag.AddMonths(1).AddDays(-1); }
         }
 
         public string MonatText

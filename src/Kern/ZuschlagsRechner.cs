@@ -7,7 +7,7 @@ namespace TalraRio.Kern
     /// <summary>
     /// Rechnet die Zuschlagsminuten eines Monats.
     /// </summary>
-    public partial class ZuschlagsRechner
+    public class ZuschlagsRechner
     {
         /// <summary>
         /// Zeitfenster der Nachtarbeit und die Mindestdauer eines Nachtanteils.
