@@ -247,10 +247,10 @@ namespace TalraRio
                 return;
             }
             var rand = M_Tools.LesehilfeFenster.Mass(this, 8);
-            var rad = knopfOeffnen.Height;
+            var knopfhoehe = knopfOeffnen.Height;
             // The gear is square with the button height as its side and sits at the top right; the
             // buttons must end one gap before it.
-            zahnrad.SetBounds(kopfbereich.ClientSize.Width - rad, 0, rad, rad);
+            zahnrad.SetBounds(kopfbereich.ClientSize.Width - knopfhoehe, 0, knopfhoehe, knopfhoehe);
 
             var grenze = zahnrad.Left - rand;
             int x = 0, zeile = 0;
@@ -260,13 +260,13 @@ namespace TalraRio
                 // A row always takes at least one button (x > 0), even one wider than the space,
                 // so wrapping cannot produce empty rows. Example: limit 600, gap 8, buttons 210,
                 // 120, 200 fit as 0, 218 and 346; a fourth button of 170 would end at 724 and
-                // starts a new row at rad + 8.
+                // starts a new row at knopfhoehe + 8.
                 if (x > 0 && x + breite > grenze)
                 {
                     x = 0;
-                    zeile += rad + rand;
+                    zeile += knopfhoehe + rand;
                 }
-                knopf.SetBounds(x, zeile, breite, rad);
+                knopf.SetBounds(x, zeile, breite, knopfhoehe);
                 x = knopf.Right + rand;
             }
 
@@ -286,7 +286,7 @@ namespace TalraRio
             if (!neben)
             {
                 textX = 0;
-                erste = zeile + rad + rand;
+                erste = zeile + knopfhoehe + rand;
                 textBreite = grenze;
             }
             foreach (var schrift in new Label[] { schriftKlient, schriftMonat })
@@ -300,13 +300,13 @@ namespace TalraRio
             var hoehe = schriftKlient.Height + schriftMonat.Height;
             // Beside the buttons the two labels are centred on the button row; when they are
             // taller than a button the offset is clamped at 0.
-            var anfang = neben ? erste + Math.Max(0, (rad - hoehe) / 2) : erste;
+            var anfang = neben ? erste + Math.Max(0, (knopfhoehe - hoehe) / 2) : erste;
             schriftKlient.Location = new Point(textX, anfang);
             schriftMonat.Location = new Point(textX, schriftKlient.Bottom);
 
             // The header needs the lower of the last button row and the second label, plus one
             // gap.
-            var gebraucht = Math.Max(zeile + rad, schriftMonat.Bottom) + rand;
+            var gebraucht = Math.Max(zeile + knopfhoehe, schriftMonat.Bottom) + rand;
             float kopfhoehe = gebraucht + kopfbereich.Margin.Vertical;
             var zeilenhoehe = gliederung.RowStyles[1];
             // Row 1 of the layout holds the header. It is only set when it differs by more than

@@ -140,11 +140,11 @@ namespace TalraRio.Kern
                     // allowance is (min(9, 8) − 4) × 60 = 240 minutes, capped by what the week
                     // still has below the KV weekly hours.
                     int mehr = (int)Math.Round(Math.Max(0m, Math.Min(Stunden(arbeitAmTag), einplanung) - eintrag.Soll) * 60);
-                    int gefreit;
-                    zuschlagsfreiJeWoche.TryGetValue(montag, out gefreit);
-                    int verbleibend = (int)Math.Round((kvTag.Wochenstunden - Wochensoll(daten, modellAm, montag, nachweisLeer)) * 60) - gefreit;
+                    int bisher;
+                    zuschlagsfreiJeWoche.TryGetValue(montag, out bisher);
+                    int verbleibend = (int)Math.Round((kvTag.Wochenstunden - Wochensoll(daten, modellAm, montag, nachweisLeer)) * 60) - bisher;
                     int jetzt = Math.Max(0, Math.Min(mehr, verbleibend));
-                    zuschlagsfreiJeWoche[montag] = gefreit + jetzt;
+                    zuschlagsfreiJeWoche[montag] = bisher + jetzt;
                     // With 240 minutes released, the limit rises from 4 to 8 h, and only the ninth
                     // hour counts as above the limit.
                     eintrag.Grenze = Math.Round(eintrag.Soll + jetzt / 60m, 2);
@@ -164,13 +164,13 @@ namespace TalraRio.Kern
                     {
                         // Das Wochenguthaben sammelt die Gleitzeit und die Abwesenheit des Tages,
                         // ohne die Zeit über der täglichen KV-Normalarbeitszeit.
-                        decimal gefreit;
-                        gleitzeitJeWoche.TryGetValue(montag, out gefreit);
+                        decimal bisher;
+                        gleitzeitJeWoche.TryGetValue(montag, out bisher);
                         decimal teilzeitMinute = Math.Max(0, Math.Min(Stunden(arbeitAmTag), eintrag.Grenze) - Math.Max(eintrag.Soll, kvTag.TaeglicheNormalarbeitszeit));
                         // Absence rows of the same date count only when their flexitime value is
                         // not negative.
                         decimal abwesenheit = daten.Zeilen.Where(z => z.Datum.Date == tag.Key && !z.IstArbeitstag && z.GleitzeitStunden >= 0).Sum(z => z.AbwesenheitStunden);
-                        gleitzeitJeWoche[montag] = gefreit + eintrag.Gleitzeit + abwesenheit - teilzeitMinute;
+                        gleitzeitJeWoche[montag] = bisher + eintrag.Gleitzeit + abwesenheit - teilzeitMinute;
                         // The last part-time flexitime day of each week is kept. The weekly credit
                         // is booked onto it after the loop. Both dictionaries are always set
                         // together.
@@ -282,13 +282,13 @@ namespace TalraRio.Kern
             Dictionary<DateTime, int> freiJeWoche, DateTime montag)
         {
             if (minuten <= 0) return;
-            int gefreit;
-            freiJeWoche.TryGetValue(montag, out gefreit);
+            int bisher;
+            freiJeWoche.TryGetValue(montag, out bisher);
             // Example: weekly allowance 3 h (180 min), 120 already freed, 90 minutes now. That
             // gives 60 minutes free and 30 at 25 %. Once the allowance is used up, everything is
             // at 25 %.
-            int frei = Math.Max(0, Math.Min(minuten, (int)Math.Round(kv.MehrarbeitProWoche * 60) - gefreit));
-            freiJeWoche[montag] = gefreit + frei;
+            int frei = Math.Max(0, Math.Min(minuten, (int)Math.Round(kv.MehrarbeitProWoche * 60) - bisher));
+            freiJeWoche[montag] = bisher + frei;
             eintrag.TeilzeitMehrarbeit = Math.Round(eintrag.TeilzeitMehrarbeit + minuten / 60m, 2);
             eintrag.TeilzeitZuschlagsfrei = Math.Round(eintrag.TeilzeitZuschlagsfrei + frei / 60m, 2);
             eintrag.TeilzeitMit25 = Math.Round(eintrag.TeilzeitMit25 + (minuten - frei) / 60m, 2);
