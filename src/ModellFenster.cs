@@ -277,11 +277,11 @@ public class ModellFenster : Form
       Klient klient = GewaehlterKlient;
       // No client, or a client without contracts, offers every contract, so the first employee of
       // a client can start the client's list.
-      IEnumerable<Kollektivvertrag> zur = klient == null || klient.Kollektivvertraege.Count == 0
-                                            ? speicher.Vorlagen.Values
-                                            : speicher.Vorlagen.Values.Where
-                                                (v => klient.HatKollektivvertrag (v.Name));
-      foreach (Kollektivvertrag v in zur.OrderBy
+      IEnumerable<Kollektivvertrag> zurAuswahl = klient == null || klient.Kollektivvertraege.Count == 0
+                                                   ? speicher.Vorlagen.Values
+                                                   : speicher.Vorlagen.Values.Where
+                                                       (v => klient.HatKollektivvertrag (v.Name));
+      foreach (Kollektivvertrag v in zurAuswahl.OrderBy
         (v => v.Name, StringComparer.CurrentCultureIgnoreCase))
         this.auswahlVertrag.Items.Add (v);
     }

@@ -220,8 +220,8 @@ namespace TalraRio
                 // lines and 12 px. For a 15 px font: round(21) + 45 + 12 = 78 px.
                 leiste.Height = (int)Math.Round(raster.Font.Height * 1.4) + raster.Font.Height * 3 + 12;
                 // Als vom Benutzer gesetzt markieren, damit das Raster die Höhe nicht zurücksetzt
-                System.Reflection.FieldInfo behandelt = leiste.GetType().GetField("userSized", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-                if (behandelt != null) behandelt.SetValue(leiste, true);
+                System.Reflection.FieldInfo vomBenutzerGesetzt = leiste.GetType().GetField("userSized", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                if (vomBenutzerGesetzt != null) vomBenutzerGesetzt.SetValue(leiste, true);
                 raster.PerformLayout();
             }
         }
