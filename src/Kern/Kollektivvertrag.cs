@@ -412,26 +412,26 @@ namespace TalraRio.Kern
             // when those rules are on. The culture is the current one, not fixed to German.
             get
             {
-                System.Globalization.CultureInfo de = System.Globalization.CultureInfo.CurrentCulture;
+                System.Globalization.CultureInfo kultur = System.Globalization.CultureInfo.CurrentCulture;
                 var faelle = new List<string>
                 {
-                    string.Format(de, "{0:0} Prozent an Sonntagen", SonntagZuschlag),
+                    string.Format(kultur, "{0:0} Prozent an Sonntagen", SonntagZuschlag),
                     FeiertagWieSonntag
-                        ? string.Format(de, "{0:0} Prozent für jede Stunde an Feiertagen", FeiertagZuschlag)
-                        : string.Format(de, "{0:0} Prozent an Feiertagen über der Normalarbeitszeit des Wochentags", FeiertagZuschlag),
-                    string.Format(de, "{0:0} Prozent zwischen {1:hh\\:mm} und {2:hh\\:mm} Uhr", NachtZuschlag, HundertVon, HundertBis)
+                        ? string.Format(kultur, "{0:0} Prozent für jede Stunde an Feiertagen", FeiertagZuschlag)
+                        : string.Format(kultur, "{0:0} Prozent an Feiertagen über der Normalarbeitszeit des Wochentags", FeiertagZuschlag),
+                    string.Format(kultur, "{0:0} Prozent zwischen {1:hh\\:mm} und {2:hh\\:mm} Uhr", NachtZuschlag, HundertVon, HundertBis)
                 };
                 if (HundertAm24Und31)
                 {
-                    faelle.Add(string.Format(de, "{0:0} Prozent am 24. und 31. Dezember", NachtZuschlag));
+                    faelle.Add(string.Format(kultur, "{0:0} Prozent am 24. und 31. Dezember", NachtZuschlag));
                 }
                 if (HundertAbUeberstunde > 0)
                 {
-                    faelle.Add(string.Format(de, "{0:0} Prozent ab der {1}. Überstunde des Tages, soweit sie nach {2:hh\\:mm} Uhr liegt",
+                    faelle.Add(string.Format(kultur, "{0:0} Prozent ab der {1}. Überstunde des Tages, soweit sie nach {2:hh\\:mm} Uhr liegt",
                         NachtZuschlag, HundertAbUeberstunde, HundertAbUhrzeit));
                 }
                 // Placeholder {3} is ParagrafUeberstunden, although it is passed last.
-                return string.Format(de, "Zuschlag nach {3} des {0}: {1}. Alle anderen Überstunden {2:0} Prozent. Treffen mehrere Zuschläge zusammen, gilt nur der höchste.",
+                return string.Format(kultur, "Zuschlag nach {3} des {0}: {1}. Alle anderen Überstunden {2:0} Prozent. Treffen mehrere Zuschläge zusammen, gilt nur der höchste.",
                     TitelGenitiv, string.Join(", ", faelle), Grundzuschlag, ParagrafUeberstunden);
             }
         }
